@@ -16,13 +16,9 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using DocumentFormat.OpenXml;
 using dbAutoTrack.PDFWriter.Annotations;
 using System.Data.Common;
-using O2S.Components.PDFView4NET;
-using DevExpress.XtraRichEdit.Import.OpenXml;
-using DevExpress.XtraPrinting.Shape.Native;
 using Wrench_Shared;
 using Wrench_MessageBank;
 using static Wrench_Shared.CEnumerator;
-using DevExpress.XtraExport.Rtf;
 
 namespace Wrench_FileManager
 {

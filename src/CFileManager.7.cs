@@ -53,7 +53,7 @@ namespace Wrench_FileManager
             public string CommentedUserName { get; set; }
         }
 
-        public static class CEnumerator
+        public class CEnumerator : Wrench_Shared.CEnumerator
         {
             public enum PropType
             {
@@ -69,7 +69,8 @@ namespace Wrench_FileManager
                 NoAction = 0,
                 Success = 1,
                 SuccessWithWarnings = 2,
-                Failure = -1
+                Failure = -1,
+                UnexpectedError = -2
             }
             public enum TransportModeFiles
             {

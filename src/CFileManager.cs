@@ -10,7 +10,6 @@ using ExcelDataReader;
 using System.Data.Sql;
 using System.Runtime.ConstrainedExecution;
 using Microsoft.Exchange.WebServices.Data;
-using DevExpress.Office.Utils;
 
 namespace Wrench_FileManager
 {
