@@ -8,7 +8,6 @@ using Microsoft.Synchronization;
 using System.IO;
 using DevExpress.Spreadsheet;
 using DevExpress.XtraPrinting;
-using DevExpress.XtraRichEdit.API.Native;
 using System.Drawing.Imaging;
 using System.Drawing.Printing;
 using System.Drawing;
@@ -29,7 +28,6 @@ using WW.Cad.Drawing;
 using WW.Cad.Base;
 using System.Linq.Expressions;
 using WW.Cad.Model.Tables;
-using WW.Cad.Filters;
 
 namespace Wrench_FileManager
 {
@@ -739,6 +737,7 @@ namespace Wrench_FileManager
                 // EndDocument is called once after all pages, so the output file holds every
                 // non-empty layout.
                 exporter.EndDocument();
+                stream.Close();
 
                 iRetVal = 1;
             }

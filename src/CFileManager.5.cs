@@ -14,7 +14,6 @@ using ExcelDataReader;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using DocumentFormat.OpenXml;
-using dbAutoTrack.PDFWriter.Annotations;
 using System.Data.Common;
 using Wrench_Shared;
 using Wrench_MessageBank;
@@ -111,7 +110,7 @@ namespace Wrench_FileManager
                 }
 
                 wordDocument.MainDocumentPart.Document.Save();
-                wordDocument.Close();
+                wordDocument.Dispose();
                 eReturnCode = CEnumerator.ReturnCode.Success;
             }
             catch (Exception ex)

@@ -869,7 +869,7 @@ namespace Wrench_FileManager
 
             // Load the first Worksheet into memory
             Worksheet worksheet = workbook.Worksheets[0];
-            CellRange usedRange = worksheet.GetUsedRange();
+            DevExpress.Spreadsheet.CellRange usedRange = worksheet.GetUsedRange();
 
             // Create a DataTable from the Worksheet
             DataTable dataTable = worksheet.CreateDataTable(usedRange.CurrentRegion, true, true);

@@ -163,7 +163,7 @@ namespace Wrench_FileManager
                 string fileName = string.Empty;
                 foreach (System.IO.FileInfo item in allFilesArray)
                 {
-                    fileName = item.ToString();
+                    fileName = item.Name;
                     // Names holding these words (case-insensitive), and files whose extension
                     // holds "slog", are left in scope. Every other destination file is excluded
                     // from the sync.

@@ -106,6 +106,14 @@ namespace Wrench_FileManager
         }
 
         /// <summary>
+        /// Runs DeltaSync for the remote-server pushes (cDeltaSecurity, cAddDocumentToRemoteServers).
+        /// </summary>
+        public int DeltaSyncThread(string sSourcefileName, string sSourcePath, string sDestPath, ref string sErr)
+        {
+            return DeltaSync(sSourcefileName, sSourcePath, sDestPath, ref sErr, 0);
+        }
+
+        /// <summary>
         /// Unlike the cPullDelta version, this excludes only the id file, so every file in both
         /// backup folders takes part.
         /// </summary>
