@@ -260,9 +260,7 @@ namespace Wrench_FileManager
                     {
                         FileInfo fileToDecompress = new FileInfo(sFileURL);
                         DecompressFile(fileToDecompress);
-                        // The path is upper-cased as a whole here, which only matches the file
-                        // written by DecompressFile on a case-insensitive file system.
-                        sFileURL = sFileURL.ToUpper().Replace(".EMZ", "");
+                        sFileURL = sFileURL.Remove(sFileURL.Length - Path.GetExtension(sFileURL).Length);
                         Bitmap image = new Bitmap(sFileURL);
                         ImageConverter converter = new ImageConverter();
                         byte[] imgbyte = (Byte[])converter.ConvertTo(image, typeof(Byte[]));
@@ -444,9 +442,8 @@ namespace Wrench_FileManager
                     sStringResult = sStringContent.Substring(index1, iIndexEnd - index1);
                     sReturnResult.Add(sStringResult);
 
-                    // The search resumes past the start marker, not past the end marker, so
-                    // overlapping or nested start markers inside a match are found again.
-                    index1 += sStartString.Length;
+                    // The search resumes right after the start marker just matched, not past the
+                    // end marker, so overlapping or nested start markers inside a match are found again.
                 }
                 iStatus = 1;
             }

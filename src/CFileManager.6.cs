@@ -333,6 +333,7 @@ namespace Wrench_FileManager
                                 sPassword = drServerDetail[nIndex]["Password"].ToString();
                                 sDomain = drServerDetail[nIndex]["Domain"].ToString();
                                 sIpAddress = drServerDetail[nIndex]["IPADDRESS"].ToString();
+                                sDestinationPath = Path.GetDirectoryName(sInputdirectoryPath);
                                 string serverName = drServerDetail[nIndex]["SERVERNAME"].ToString();
 
                                 CdeltaSecurity.WriteLog("UserName    :" + sUserName);
@@ -348,12 +349,8 @@ namespace Wrench_FileManager
                                 cDeltaSecurity.UserName = sUserName;
                                 if (!string.IsNullOrWhiteSpace(sIpAddress))
                                 {
-                                    // sDestinationPath is not reset for each server. After the
-                                    // first replacement the host is already an IP address, so
-                                    // later servers only replace that IP text when it matches
-                                    // exactly. The path must also be parseable as a Uri, such as a
-                                    // UNC path, or the constructor throws and the whole method
-                                    // fails.
+                                    // The path must be parseable as a Uri, such as a UNC path,
+                                    // or the constructor throws and the whole method fails.
                                     Uri tempURI = new Uri(sDestinationPath);
                                     // Lower-casing is done before the replace because Replace is
                                     // case-sensitive and Uri.Host is compared in lower case. As a
@@ -468,6 +465,7 @@ namespace Wrench_FileManager
                                 sPassword = drServerDetail[nIndex]["Password"].ToString();
                                 sDomain = drServerDetail[nIndex]["Domain"].ToString();
                                 sIpAddress = drServerDetail[nIndex]["IPADDRESS"].ToString();
+                                sDestinationPath = Path.GetDirectoryName(sInputdirectoryPath);
                                 string serverName = drServerDetail[nIndex]["SERVERNAME"].ToString();
 
                                 cPullDeltaChanges.WriteLog("UserName    :" + sUserName);
@@ -581,6 +579,7 @@ namespace Wrench_FileManager
                                 sPassword = drServerDetail[nIndex]["Password"].ToString();
                                 sDomain = drServerDetail[nIndex]["Domain"].ToString();
                                 sIpAddress = drServerDetail[nIndex]["IPADDRESS"].ToString();
+                                sDestinationPath = Path.GetDirectoryName(sInputdirectoryPath);
                                 string serverName = drServerDetail[nIndex]["SERVERNAME"].ToString();
 
                                 cDeltaSecurity.Domain = sDomain;
@@ -700,6 +699,7 @@ namespace Wrench_FileManager
                                 sPassword = drServerDetail[nIndex]["Password"].ToString();
                                 sDomain = drServerDetail[nIndex]["Domain"].ToString();
                                 sIpAddress = drServerDetail[nIndex]["IPADDRESS"].ToString();
+                                sDestinationPath = Path.GetDirectoryName(sInputdirectoryPath);
                                 string serverName = drServerDetail[nIndex]["SERVERNAME"].ToString();
 
                                 addRemoteoServer.WriteLog("UserName    :" + sUserName);
@@ -956,8 +956,6 @@ namespace Wrench_FileManager
                     rxmldata = rxmldata.Replace("<Entities>", string.Empty);
 
 
-                    int CommentClass = -1;
-                    string CommentText = string.Empty;
                     string[] delimiterString = { "<Entity" };// <Entity->mark start selection point split with string array
                     // Splitting on "<Entity" also matches "<Entities" and other tags with that
                     // prefix. For this reason, each chunk is checked for a Type tag before it is
@@ -968,6 +966,8 @@ namespace Wrench_FileManager
                     {
                         for (int i = 0; i < revitComments.Length; i++)
                         {
+                            int CommentClass = -1;
+                            string CommentText = string.Empty;
                             pageCommentNo = 0;
                             //split for main pdf
                             if (revitComments[i].Contains("<Type>9</Type>"))
@@ -984,9 +984,7 @@ namespace Wrench_FileManager
                                     // Substring(6, 8 - 6 - 0), which is "Hi".
                                     CommentText = revitComments[i].Substring(startTagIndex + startTag.Length,
                                     endTagIndex - startTag.Length - startTagIndex);
-                                    // When a chunk has no Text tags, CommentText and CommentClass
-                                    // keep their values from the previous chunk. The first chunk
-                                    // without them gets an empty text and a class of -1.
+                                    // A chunk without Text tags gets an empty text and a class of -1.
                                     CommentClass = 1;
                                 }
                                 //page number

@@ -352,6 +352,7 @@ namespace Wrench_FileManager
                 oDataStream = null;
                 oTargetDataStream = null;
                 oReq = null;
+                if (oRes != null) oRes.Close();
                 oRes = null;
                 rbFile = null;
                 fs = null;

@@ -48,7 +48,7 @@ namespace WW.Cad.IO
                 double D(int iCode) => double.Parse(Get(iCode) ?? "0", CultureInfo.InvariantCulture);
                 if (oObj.Key == "SECTION")
                 {
-                    sSection = Get(2);
+                    sSection = p.FirstOrDefault(x => x.Key == 2).Value;
                     int iTile = p.FindIndex(x => x.Key == 9 && x.Value == "$TILEMODE");
                     if (sSection == "HEADER" && iTile >= 0 && iTile + 1 < p.Count)
                         oModel.Header.ShowModelSpace = p[iTile + 1].Value == "1";

@@ -181,6 +181,9 @@ namespace Wrench_FileManager.Tests
             Assert.Equal("x [a] y [bb] z", sContent);
             Assert.Equal(1, moFm.ExtractContentBetweenStrings(sContent, ref sFound, "[", "]"));
             Assert.Equal(new[] { "a", "bb" }, sFound);
+            // Each search resumes right after the start marker it matched.
+            Assert.Equal(1, moFm.ExtractContentBetweenStrings("START:a;START:b;START:c;", ref sFound, "START:", ";"));
+            Assert.Equal(new[] { "a", "b", "c" }, sFound);
             Assert.Equal(-1, moFm.ExtractContentBetweenStrings(null, ref sFound, "[", "]"));
 
             Assert.Equal(-1, moFm.ExtractContentFromFile(Path.Combine(msDir, "none.txt"), "txt", ref sContent, ref msErrors));
@@ -217,18 +220,17 @@ namespace Wrench_FileManager.Tests
             Assert.Equal(1, moFm.GenerateBase64String(sPath, ref sBase64, ref msErrors));
             Assert.Equal(File.ReadAllBytes(sPath), Convert.FromBase64String(sBase64));
 
-            string sEmz = sPath + ".EMZ";
+            // Only the extension is removed from a path with lower-case letters; System.Drawing sees no case folding.
+            string sEmz = Path.Combine(msDir, "plan4.png.emz");
             using (FileStream oFs = File.Create(sEmz))
             using (GZipStream oGz = new GZipStream(oFs, CompressionMode.Compress))
                 oGz.Write(PngBytes(5, 7), 0, PngBytes(5, 7).Length);
-            File.Delete(sPath);
             Assert.Equal(1, moFm.GenerateBase64String(sEmz, ref sBase64, ref msErrors));
             using (Image oImg = Image.FromStream(new MemoryStream(Convert.FromBase64String(sBase64))))
                 Assert.Equal(new Size(5, 7), oImg.Size);
 
             Assert.Equal(1, moFm.GenerateBase64String(sName, true, ref sBase64, ref msErrors));
             Assert.False(File.Exists(sPath));
-            File.Delete(sEmz);
             Assert.Equal(-1, moFm.GenerateBase64String("", false, ref sBase64, ref msErrors));
             Assert.Equal(-1, moFm.GenerateBase64String(" ", ref sBase64, ref msErrors));
             Assert.Equal(new[] { Msg(Modules.Wrench_FileManager, 2), Msg(Modules.Wrench_FileManager, 2) }, msErrors);
@@ -260,16 +262,19 @@ namespace Wrench_FileManager.Tests
             string sPath = Path.Combine(moFm.GetTempFilePath(), sName);
             File.WriteAllText(sPath, "<Review><Entities><Entity><Type>9</Type><Text>Main</Text><View>0</View></Entity>" +
                 "<Entity><Type>3</Type><Text>skip</Text><View>4</View></Entity>" +
-                "<Entity><Type>10</Type><Text>Door</Text><View>2</View></Entity></Entities></Review>");
+                "<Entity><Type>10</Type><Text>Door</Text><View>2</View></Entity>" +
+                "<Entity><Type>9</Type><Text /><View>1</View></Entity></Entities></Review>");
             DataSet oDs = new DataSet();
             DataTable oDt = oDs.Tables.Add();
             oDt.Columns.Add("COMMENTS");
             oDt.Columns.Add("COMMENT_TYPE");
             oDt.Columns.Add("PAGE_NO");
             Assert.Equal(1, moFm.ExtractCommentFromrxml("", sName, ref oDs, ref msErrors));
-            Assert.Equal(2, oDt.Rows.Count);
+            Assert.Equal(3, oDt.Rows.Count);
             Assert.Equal(new object[] { "Main", "1", "1" }, oDt.Rows[0].ItemArray);
             Assert.Equal(new object[] { "Door", "2", "3" }, oDt.Rows[1].ItemArray);
+            // An entity without text carries none of the previous entity's text or class.
+            Assert.Equal(new object[] { "", "-1", "2" }, oDt.Rows[2].ItemArray);
 
             File.WriteAllText(sPath, "<Review/>");
             Assert.Equal(-1, moFm.ExtractCommentFromrxml("", sName, ref oDs, ref msErrors));

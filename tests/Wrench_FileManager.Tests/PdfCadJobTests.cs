@@ -52,9 +52,9 @@ namespace Wrench_FileManager.Tests
             "<< /Type /Annot /Subtype /Square /Rect [50 50 90 90] /Contents (Second) /T (bob) /IT /SquareCloud >>");
 
         // A drawing in DXF text form: two model lines, a named and an anonymous block insert with
-        // attributes, one line on Layout1 and an empty Layout2.
+        // attributes, one line on Layout1 and an empty Layout2; its header also holds a code-2 $DIMSTYLE.
         private static string Dxf(bool bPaper) => string.Join("\n", new[] {
-            "0","SECTION","2","HEADER","9","$TILEMODE","70", bPaper ? "0" : "1","0","ENDSEC",
+            "0","SECTION","2","HEADER","9","$TILEMODE","70", bPaper ? "0" : "1","9","$DIMSTYLE","2","STANDARD","0","ENDSEC",
             "0","SECTION","2","BLOCKS","0","BLOCK","2","TITLE","70","2","0","ENDBLK",
             "0","BLOCK","2","*U1","70","1","1001","WRENCH","1000","SHEET_INFO","0","ENDBLK","0","ENDSEC",
             "0","SECTION","2","ENTITIES",

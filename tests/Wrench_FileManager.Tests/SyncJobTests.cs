@@ -18,8 +18,11 @@ namespace Wrench_FileManager.Tests
         public SyncJobTests()
         {
             msShippedXml = File.ReadAllText(msServerXml);
-            // Server 7: a folder of this machine (no IP) with credentials; server 8: no credentials.
+            // Server 4: an IPADDRESS naming no folder, without credentials; server 7: a folder of this
+            // machine (no IP) with credentials; server 8: no credentials.
             Rewrite(msServerXml, "<ServerDetails>" +
+                "<Server><SERVER_ID>4</SERVER_ID><SERVERNAME>REMOTE</SERVERNAME><IPADDRESS>nowhere</IPADDRESS>" +
+                "<UserName></UserName><Password></Password><Domain></Domain></Server>" +
                 "<Server><SERVER_ID>7</SERVER_ID><SERVERNAME>LOCAL</SERVERNAME><IPADDRESS></IPADDRESS>" +
                 "<UserName>user</UserName><Password>secret</Password><Domain>DOM</Domain></Server>" +
                 "<Server><SERVER_ID>8</SERVER_ID><SERVERNAME>NOCRED</SERVERNAME><IPADDRESS></IPADDRESS>" +
@@ -174,6 +177,16 @@ namespace Wrench_FileManager.Tests
         {
             string sShare = Dir("vpn");
             Assert.Equal(ReturnCode.SuccessCode, NewManager().CheckVPNConnection(Input(Path.Combine(sShare, "Plan.rvt")), "", "7"));
+            Assert.True(File.Exists(Path.Combine(sShare, "testConn.txt")));
+        }
+
+        [Fact]
+        public void CheckVPNConnection_EachServerStartsFromTheInputsFolder()
+        {
+            // A UNC-shaped path whose host is this test's first folder; server 4 rewrites its host.
+            string sShare = Dir("vpn2");
+            string sUnc = "\\\\" + sShare.TrimStart('/').Replace('/', '\\');
+            Assert.Equal(ReturnCode.SuccessCode, NewManager().CheckVPNConnection(Input(sUnc + "\\Plan.rvt"), "", "4,7"));
             Assert.True(File.Exists(Path.Combine(sShare, "testConn.txt")));
         }
 

@@ -95,15 +95,19 @@ namespace Wrench_FileManager.Tests
         public void CopyFile_WebRequest_DownloadsSourceUrlAndRemovesSourceOnServer()
         {
             string sText = "downloaded through a plain web request";
-            string sSource = ServerFile(sText);
-            string sTarget = Path.Combine(msDir, "web.txt");
+            // Transfers one after another from the same server: each closes its response.
+            foreach (Mode eMode in new[] { Mode.WebRequest, Mode.WebRequestPost })
+            {
+                string sSource = ServerFile(sText);
+                string sTarget = Path.Combine(msDir, eMode + Guid.NewGuid().ToString("N") + ".txt");
 
-            int iRet = moFm.CopyFile(msUrl + Path.GetFileName(sSource), sTarget, Mode.WebRequest, 1, msUrl + "WrenchENTService.asmx", 4, ref msErrors);
+                int iRet = moFm.CopyFile(msUrl + Path.GetFileName(sSource), sTarget, eMode, 1, msUrl + "WrenchENTService.asmx", 4, ref msErrors);
 
-            Assert.Empty(msErrors);
-            Assert.Equal(1, iRet);
-            Assert.Equal(sText, File.ReadAllText(sTarget));
-            Assert.False(File.Exists(sSource));
+                Assert.Empty(msErrors);
+                Assert.Equal(1, iRet);
+                Assert.Equal(sText, File.ReadAllText(sTarget));
+                Assert.False(File.Exists(sSource));
+            }
         }
 
         [Fact]
