@@ -333,7 +333,7 @@ namespace Wrench_FileManager
                                 sPassword = drServerDetail[nIndex]["Password"].ToString();
                                 sDomain = drServerDetail[nIndex]["Domain"].ToString();
                                 sIpAddress = drServerDetail[nIndex]["IPADDRESS"].ToString();
-                                sDestinationPath = Path.GetDirectoryName(sInputdirectoryPath);
+                                sDestinationPath = sPrimaryDestinationDir;
                                 string serverName = drServerDetail[nIndex]["SERVERNAME"].ToString();
 
                                 CdeltaSecurity.WriteLog("UserName    :" + sUserName);
@@ -465,7 +465,7 @@ namespace Wrench_FileManager
                                 sPassword = drServerDetail[nIndex]["Password"].ToString();
                                 sDomain = drServerDetail[nIndex]["Domain"].ToString();
                                 sIpAddress = drServerDetail[nIndex]["IPADDRESS"].ToString();
-                                sDestinationPath = Path.GetDirectoryName(sInputdirectoryPath);
+                                sDestinationPath = sPrimaryDestinationDir;
                                 string serverName = drServerDetail[nIndex]["SERVERNAME"].ToString();
 
                                 cPullDeltaChanges.WriteLog("UserName    :" + sUserName);
@@ -579,7 +579,7 @@ namespace Wrench_FileManager
                                 sPassword = drServerDetail[nIndex]["Password"].ToString();
                                 sDomain = drServerDetail[nIndex]["Domain"].ToString();
                                 sIpAddress = drServerDetail[nIndex]["IPADDRESS"].ToString();
-                                sDestinationPath = Path.GetDirectoryName(sInputdirectoryPath);
+                                sDestinationPath = sPrimaryDestinationDir;
                                 string serverName = drServerDetail[nIndex]["SERVERNAME"].ToString();
 
                                 cDeltaSecurity.Domain = sDomain;
@@ -699,7 +699,7 @@ namespace Wrench_FileManager
                                 sPassword = drServerDetail[nIndex]["Password"].ToString();
                                 sDomain = drServerDetail[nIndex]["Domain"].ToString();
                                 sIpAddress = drServerDetail[nIndex]["IPADDRESS"].ToString();
-                                sDestinationPath = Path.GetDirectoryName(sInputdirectoryPath);
+                                sDestinationPath = sPrimaryDestinationDir;
                                 string serverName = drServerDetail[nIndex]["SERVERNAME"].ToString();
 
                                 addRemoteoServer.WriteLog("UserName    :" + sUserName);
