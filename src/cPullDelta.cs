@@ -13,9 +13,8 @@ namespace Wrench_FileManager
         private CBaton moBaton;
 
         /// <summary>
-        /// Returns 1 on success and -1 when an exception reaches the outer catch. Detect and sync
-        /// failures are only logged inside the helpers, so they still return 1. sErr is never
-        /// written.
+        /// Returns 1 on success and -1 when an exception reaches the outer catch, including a
+        /// failed detect or sync pass, which the helpers log and rethrow. sErr is never written.
         /// </summary>
         public int DeltaSync(string sSourcefileName, string sSourcePath, string sDestPath, ref string sErr)
         {
@@ -71,7 +70,7 @@ namespace Wrench_FileManager
                     {
                         for (int subfolderIndex = 0; subfolderIndex < SubFolderArray.Length; subfolderIndex++)
                         {
-                            filter.SubdirectoryExcludes.Add(SubFolderArray[subfolderIndex]);
+                            filter.SubdirectoryExcludes.Add(System.IO.Path.GetFileName(SubFolderArray[subfolderIndex]));
                         }
                     }
                 }
@@ -101,15 +100,17 @@ namespace Wrench_FileManager
                 DestinationBackUpLocation = System.IO.Path.Combine(sDestPath, System.IO.Path.GetFileNameWithoutExtension(sSourcefileName) + FILEBACKUP);
                 SourceBackUpLocation = System.IO.Path.Combine(sSourcePath, System.IO.Path.GetFileNameWithoutExtension(sSourcefileName) + FILEBACKUP);
 
-                // The backup sync runs if either side has the folder. Its result is ignored, so a
-                // failed backup sync does not change the return value.
+                // The backup sync runs if either side has the folder; the missing side is created
+                // first. Its result is ignored, so a failed backup sync does not change the return
+                // value.
                 if (System.IO.Directory.Exists(DestinationBackUpLocation) || System.IO.Directory.Exists(SourceBackUpLocation))
                 {
+                    System.IO.Directory.CreateDirectory(SourceBackUpLocation);
+                    System.IO.Directory.CreateDirectory(DestinationBackUpLocation);
                     DeltaSyncBackUpFolder(SourceBackUpLocation, DestinationBackUpLocation);
                 }
 
-                // The file name is logged as synchronised whenever this point is reached, even if
-                // a sync pass logged a failure.
+                // The file name is logged as synchronised once both passes have run without error.
                 WriteFileName(sSourcefileName);
                 WriteLog("DeltaSync() End");
 
@@ -200,7 +201,7 @@ namespace Wrench_FileManager
         }
         /// <summary>
         /// Builds a provider for one replica root and refreshes its change metadata. Exceptions are
-        /// only logged, and the provider is always disposed.
+        /// logged and rethrown, and the provider is always disposed.
         /// </summary>
         public static void DetectChangesOnFileSystemReplica(Guid replicaId, string replicaRootPath,
             Microsoft.Synchronization.Files.FileSyncScopeFilter filter, Microsoft.Synchronization.Files.FileSyncOptions options)
@@ -222,6 +223,7 @@ namespace Wrench_FileManager
             catch (Exception ex)
             {
                 objectCSynch.WriteLog("Exception from DetectChangesOnFileSystemReplica() ::: " + ex.ToString());
+                throw;
             }
             finally
             {
@@ -232,7 +234,7 @@ namespace Wrench_FileManager
 
         /// <summary>
         /// Copies changes from one replica to the other with a fresh provider pair. Exceptions are
-        /// only logged, so callers cannot see a failed pass.
+        /// logged and rethrown to the caller.
         /// </summary>
         public static void SyncFileSystemReplicasOneWay(Guid sourceReplicaId, Guid destinationReplicaId,
             string sourceReplicaRootPath, string destinationReplicaRootPath, Microsoft.Synchronization.Files.FileSyncScopeFilter filter,
@@ -267,6 +269,7 @@ namespace Wrench_FileManager
             catch (Exception ex)
             {
                 obj.WriteLog("Exception from SyncFileSystemReplicasOneWay() ::: " + ex.ToString());
+                throw;
             }
             finally
             {

@@ -84,10 +84,12 @@ namespace Wrench_FileManager
                 DestinationBackUpLocation = System.IO.Path.Combine(sDestPath, System.IO.Path.GetFileNameWithoutExtension(sSourcefileName) + "_backup");
                 SourceBackUpLocation = System.IO.Path.Combine(sSourcePath, System.IO.Path.GetFileNameWithoutExtension(sSourcefileName) + "_backup");
 
-                // The backup folder is synced when it exists on either side. The result is
-                // ignored.
+                // The backup folder is synced when it exists on either side; the missing side is
+                // created first. The result is ignored.
                 if (System.IO.Directory.Exists(DestinationBackUpLocation) || System.IO.Directory.Exists(SourceBackUpLocation))
                 {
+                    System.IO.Directory.CreateDirectory(SourceBackUpLocation);
+                    System.IO.Directory.CreateDirectory(DestinationBackUpLocation);
                     DeltaSyncBackUpFolder(SourceBackUpLocation, DestinationBackUpLocation);
                 }
                 WriteLog("DeltaSync() End");
@@ -178,6 +180,7 @@ namespace Wrench_FileManager
             catch (Exception ex)
             {
                 objectCSynch.WriteLog("Exception from DetectChangesOnFileSystemReplica() ::: " + ex.ToString());
+                throw;
             }
             finally
             {
@@ -220,6 +223,7 @@ namespace Wrench_FileManager
             catch (Exception ex)
             {
                 obj.WriteLog("Exception from SyncFileSystemReplicasOneWay() ::: " + ex.ToString());
+                throw;
             }
             finally
             {

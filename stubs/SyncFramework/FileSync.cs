@@ -44,7 +44,7 @@ namespace Microsoft.Synchronization.Files
     {
         public List<string> FileNameIncludes { get; } = new List<string>();
         public List<string> FileNameExcludes { get; } = new List<string>();
-        // Relative to the replica root, or full paths.
+        // Paths relative to the replica root.
         public List<string> SubdirectoryExcludes { get; } = new List<string>();
     }
 
@@ -55,6 +55,7 @@ namespace Microsoft.Synchronization.Files
 
         public FileSyncProvider(Guid oReplicaId, string sRootDirectoryPath, FileSyncScopeFilter oFilter, FileSyncOptions eOptions)
         {
+            if (!Directory.Exists(sRootDirectoryPath)) throw new DirectoryNotFoundException("Replica root not found: " + sRootDirectoryPath);
             RootDirectoryPath = sRootDirectoryPath;
             moFilter = oFilter ?? new FileSyncScopeFilter();
             meOptions = eOptions;
@@ -93,7 +94,7 @@ namespace Microsoft.Synchronization.Files
             foreach (DirectoryInfo oSub in oDir.GetDirectories())
             {
                 string sSubRelative = Path.Combine(sRelative, oSub.Name);
-                if (moFilter.SubdirectoryExcludes.Any(s => string.Equals(s, Path.IsPathRooted(s) ? oSub.FullName : sSubRelative, StringComparison.OrdinalIgnoreCase))) continue;
+                if (moFilter.SubdirectoryExcludes.Contains(sSubRelative, StringComparer.OrdinalIgnoreCase)) continue;
                 AddFiles(oSub, sSubRelative, lstFiles);
             }
         }

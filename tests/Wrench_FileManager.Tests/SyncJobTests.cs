@@ -110,6 +110,9 @@ namespace Wrench_FileManager.Tests
             Assert.Equal("n", File.ReadAllText(Path.Combine(sA, "Plan_backup", "Plan.0002.rvt")));
             // The replica id files stay each side's own.
             Assert.NotEqual(File.ReadAllText(Path.Combine(sA, "filesync.id")), File.ReadAllText(Path.Combine(sB, "filesync.id")));
+
+            // A destination that cannot be reached fails the sync.
+            Assert.Equal(-1, new cSynchronize().DeltaSync("Plan.rvt", sA, Path.Combine(msRoot, "gone"), ref sErr, 0));
         }
 
         [Fact]
@@ -134,7 +137,16 @@ namespace Wrench_FileManager.Tests
             Assert.Equal("old note", File.ReadAllText(Path.Combine(sB, sBackup, "note.txt")));
             Assert.Contains(sName, Log("RevitSynchronizedFilesUtility"));
 
-            // Without the receiving backup folder the backup sync fails and copies nothing.
+            // A backup folder on the source side only is made at the destination and filled.
+            Write(Path.Combine(sA, "Solo.rvt"), "s", 1);
+            Write(Path.Combine(Dir("a", "Solo_backup"), "s.deltas"), "d", 1);
+            Assert.Equal(1, new cPullDelta().DeltaSync("Solo.rvt", sA, sB, ref sErr));
+            Assert.Equal("d", File.ReadAllText(Path.Combine(sB, "Solo_backup", "s.deltas")));
+
+            // A destination that cannot be reached fails the sync.
+            Assert.Equal(-1, new cPullDelta().DeltaSync(sName, sA, Path.Combine(msRoot, "gone"), ref sErr));
+
+            // Called alone without the receiving backup folder, the backup sync fails and copies nothing.
             string sLone = Dir("c", "Lone_backup");
             Write(Path.Combine(sLone, "x.deltas"), "d", 1);
             Assert.Equal(-1, new cPullDelta().DeltaSyncBackUpFolder(sLone, Path.Combine(msRoot, "d", "Lone_backup")));
