@@ -49,7 +49,7 @@ namespace Wrench_FileManager {
                         oResults.GetNthDoc(iResultCount);
                         oDrFileInfo = oDsFileInfo.Tables[0].NewRow();
 
-                        if (oResults.DocName.IndexOfAny(Path.GetInvalidPathChars()) > 0) {
+                        if (oResults.DocName.IndexOfAny(Path.GetInvalidPathChars()) >= 0) {
                             for (int iInvalidCharCount = 0; iInvalidCharCount < Path.GetInvalidPathChars().Length; iInvalidCharCount++) {
                                 // The first replacement starts from DocName; later ones build on
                                 // the partly cleaned name, so every invalid character becomes '-'.

@@ -42,7 +42,7 @@ namespace Wrench_FileManager
                 string sToHtml = HttpUtility.HtmlEncode(Convert.ToString(mMessage.To));
                 string sCcHtml = HttpUtility.HtmlEncode(Convert.ToString(mMessage.Cc));
                 string sSubjectHtml = HttpUtility.HtmlEncode(mMessage.Subject);
-                string HeaderDetails = "<html><style> div.Maildiv{ font-size:12.0pt;color:#212121 font-family: Arial !important;} </style><div class='Maildiv'><b>From:</b>" + sFromHtml + "<br><b>Sent:</b> " + HttpUtility.HtmlEncode(mMessage.Date.ToString()) + "<br><b>To:</b>" + sToHtml + "<br><b>Cc:</b> " + sCcHtml + "<br><b>Subject:</b>" + sSubjectHtml + "<o:p></o:p></p></div></div></div>  <div style='display :none;'><p id='HiddenMailFromId'>" + sFromHtml + "</p> <p id='HiddenMailToId'>" + sToHtml + "</p><p id='HiddenMailCcId'> " + sCcHtml + " </p></div></html>";
+                string HeaderDetails = "<html><meta http-equiv='Content-Security-Policy' content=\"script-src 'none'\"><style> div.Maildiv{ font-size:12.0pt;color:#212121 font-family: Arial !important;} </style><div class='Maildiv'><b>From:</b>" + sFromHtml + "<br><b>Sent:</b> " + HttpUtility.HtmlEncode(mMessage.Date.ToString()) + "<br><b>To:</b>" + sToHtml + "<br><b>Cc:</b> " + sCcHtml + "<br><b>Subject:</b>" + sSubjectHtml + "<o:p></o:p></p></div></div></div>  <div style='display :none;'><p id='HiddenMailFromId'>" + sFromHtml + "</p> <p id='HiddenMailToId'>" + sToHtml + "</p><p id='HiddenMailCcId'> " + sCcHtml + " </p></div></html>";
 
                 //Parse inbound email and save files under result folder
                 sFilePath = Path.Combine(sTempPath, DateTime.Now.ToString("yy_MMMM_dd_hhmmss_") + Path.GetRandomFileName() + ".html");
@@ -82,7 +82,7 @@ namespace Wrench_FileManager
                         sFileName = sFileName.Substring(0, 100);
 
                     //Prepare file path to save the attachments
-                    sFilePath = Path.Combine(sTempPath, sFileName + DateTime.Now.ToString("_yy_MMMM_dd_hhmmss_fff") + Path.GetExtension(mMessage.Attachments[iSno].Filename));
+                    sFilePath = Path.Combine(sTempPath, sFileName + DateTime.Now.ToString("_yy_MMMM_dd_hhmmss_fff_") + iSno + Path.GetExtension(mMessage.Attachments[iSno].Filename));
                     
                     //Save attachment to specified file
                     mMessage.Attachments[iSno].Save(sFilePath, true);
@@ -195,7 +195,8 @@ namespace Wrench_FileManager
                 sEndDate = oDsInput.Tables["INPUT_MAIN"].Rows[0]["MAIL_TO_DATE"].ToString().Trim();
                 if (sStartDate.Length > 0 && sEndDate.Length > 0)
                 {
-                    sSearchClause = "(" + "SENTSINCE " + Convert.ToDateTime(sStartDate).ToString("dd-MMM-yyyy") + " SENTBEFORE " + Convert.ToDateTime(sEndDate).ToString("dd-MMM-yyyy") + ")";
+                    // SENTBEFORE is exclusive, so the day after sEndDate keeps mails of that date.
+                    sSearchClause = "(" + "SENTSINCE " + Convert.ToDateTime(sStartDate).ToString("dd-MMM-yyyy", System.Globalization.CultureInfo.InvariantCulture) + " SENTBEFORE " + Convert.ToDateTime(sEndDate).AddDays(1).ToString("dd-MMM-yyyy", System.Globalization.CultureInfo.InvariantCulture) + ")";
                     uUIDstoDownload = (UidCollection)mImap.Search(true, sSearchClause);
                     if (uUIDstoDownload != null && uUIDstoDownload.Count > 0)
                     {
@@ -262,6 +263,7 @@ namespace Wrench_FileManager
                 if (blogin)
                 {
                     mImap.Disconnect();
+                    blogin = false;
                 }
                 oRetcode = CEnumerator.ReturnCode.Success;
 
@@ -276,6 +278,7 @@ namespace Wrench_FileManager
             {
                 mMailMessage = null;
                 uUIDstoDownload = null;
+                if (blogin) mImap.Disconnect();
                 mImap = null;
                 sParameters = null;
             }
@@ -450,6 +453,7 @@ namespace Wrench_FileManager
                 if (blogin)
                 {
                     mPop3.Disconnect();
+                    blogin = false;
                 }
                 oRetcode = CEnumerator.ReturnCode.Success;
 
@@ -464,6 +468,7 @@ namespace Wrench_FileManager
             {
                 mMailMessage = null;
                 mMailMessageCollection = null;
+                if (blogin) mPop3.Disconnect();
                 mPop3 = null;
                 sParameters = null;
             }

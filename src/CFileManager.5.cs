@@ -34,6 +34,7 @@ namespace Wrench_FileManager
             string sRowCell = string.Empty;
             string sDocValue = string.Empty;
             string sNamedRange = string.Empty;
+            WordprocessingDocument wordDocument = null;
             try
             {
                 if (sSourcePath.Length <= 0)
@@ -48,7 +49,7 @@ namespace Wrench_FileManager
 
                 // The document is opened for editing and saved back at the end even though it is
                 // only read; a file that is read-only or locked by another process fails here.
-                WordprocessingDocument wordDocument = WordprocessingDocument.Open(sSourcePath, true);
+                wordDocument = WordprocessingDocument.Open(sSourcePath, true);
                 for (int i = 0; i < oDsResult.Tables[0].Rows.Count; i++)
                 {
                     sIsTable = oDsResult.Tables[0].Rows[i]["LOCATION"].ToString();
@@ -117,7 +118,7 @@ namespace Wrench_FileManager
             {
                 moBaton.Messages.Add(ex.Message.ToString());
             }
-            finally { }
+            finally { if (wordDocument != null) wordDocument.Dispose(); }
             return (int)eReturnCode;
 
         }
@@ -227,6 +228,7 @@ namespace Wrench_FileManager
 
                         byte[] byteImage = (Byte[])(new ImageConverter()).ConvertTo(thumb, typeof(Byte[]));
                         sBase64String = Convert.ToBase64String(byteImage, 0, byteImage.Length);
+                        thumb.Dispose();
                         iResult = 1;
                     }
                     // The temp file is deleted only after the using block has disposed the Image,
@@ -261,10 +263,12 @@ namespace Wrench_FileManager
                         FileInfo fileToDecompress = new FileInfo(sFileURL);
                         DecompressFile(fileToDecompress);
                         sFileURL = sFileURL.Remove(sFileURL.Length - Path.GetExtension(sFileURL).Length);
-                        Bitmap image = new Bitmap(sFileURL);
-                        ImageConverter converter = new ImageConverter();
-                        byte[] imgbyte = (Byte[])converter.ConvertTo(image, typeof(Byte[]));
-                        sBase64String = Convert.ToBase64String(imgbyte);
+                        using (Bitmap image = new Bitmap(sFileURL))
+                        {
+                            ImageConverter converter = new ImageConverter();
+                            byte[] imgbyte = (Byte[])converter.ConvertTo(image, typeof(Byte[]));
+                            sBase64String = Convert.ToBase64String(imgbyte);
+                        }
                         iResult = 1;
                     }
                     else
@@ -311,8 +315,8 @@ namespace Wrench_FileManager
         }
         /// <summary>
         /// Reads the whole file as text using StreamReader's default encoding detection; sFileType
-        /// has no effect. The file is opened for ReadWrite, so a read-only file fails and the error
-        /// is added to sError.
+        /// has no effect. The file is opened for reading only; a failure to open it is added to
+        /// sError.
         /// </summary>
         public int ExtractContentFromFile(string sFilePath, string sFileType, ref string sFileContent, ref List<string> sError)
         {
@@ -327,7 +331,7 @@ namespace Wrench_FileManager
                     return iResult;
                 }
 
-                using (FileStream fs = File.Open(sFilePath, FileMode.Open, FileAccess.ReadWrite))
+                using (FileStream fs = File.Open(sFilePath, FileMode.Open, FileAccess.Read))
                 {
                     using (StreamReader sr = new StreamReader(fs))
                     {
@@ -429,13 +433,13 @@ namespace Wrench_FileManager
                     iIndexEnd = sStringContent.IndexOf(sEndString, index1);
 
                     //This is for Temporary Solution when end string not available in found string
-                    if (i1 > 0 && iIndexEnd <= 1)
+                    if (i1 > 0 && iIndexEnd < 0)
                     {
                         iIndexEnd = i1;
                         i1 = 0;
                     }
 
-                    if (iIndexEnd <= 1)
+                    if (iIndexEnd < 0)
                     {
                         break;
                     }
@@ -645,6 +649,7 @@ namespace Wrench_FileManager
                 {
                     if (iReturn < 1 || iReturn > 5) iReturn = -1;
                 }
+                else iReturn = -1;
             }
             return iReturn;
         }

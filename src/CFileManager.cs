@@ -251,6 +251,7 @@ namespace Wrench_FileManager
                         throw new Exception(sMsg);
                     }
                     sSourceFileNameWithPath = sTempDir + Path.GetFileName(sSourceFileURL);
+                    File.Delete(sTargetPath);
 
                     while (!(bDownLoadCompleted))
                     {
@@ -350,11 +351,13 @@ namespace Wrench_FileManager
                 sFileName = null;
                 ssErrorList = null;
                 oDataStream = null;
+                if (oTargetDataStream != null) oTargetDataStream.Close();
                 oTargetDataStream = null;
                 oReq = null;
                 if (oRes != null) oRes.Close();
                 oRes = null;
                 rbFile = null;
+                if (fs != null) fs.Close();
                 fs = null;
             }
             return (int)ReturnCode;
@@ -470,7 +473,7 @@ namespace Wrench_FileManager
 
                 if (sTempDir.Contains("BIN"))
                 {
-                    iBinFolderIndex = sTempDir.LastIndexOf("\\");
+                    iBinFolderIndex = sTempDir.TrimEnd('\\').LastIndexOf("\\");
 
                     if (iBinFolderIndex > 0)
                     {
@@ -746,7 +749,7 @@ namespace Wrench_FileManager
                         {
                             //Retry with a simpler query.
                             if (sComputerName.Length > 0)
-                                sSQLQueryString = string.Format("SELECT SYSTEM.ITEMPATHDISPLAY FROM \"{2}\".SYSTEMINDEX WHERE  (FREETEXT(Contents, '{0}') OR CONTAINS(Contents, '{0}') ) AND SCOPE='file:{1}'", sSearchString, "///" + sScopePath, sComputerName);
+                                sSQLQueryString = string.Format("SELECT SYSTEM.ITEMPATHDISPLAY FROM \"{2}\".SYSTEMINDEX WHERE  (FREETEXT(Contents, '{0}')) AND SCOPE='file:{1}'", sSearchString, "///" + sScopePath, sComputerName);
                             else
                                 sSQLQueryString = string.Format("SELECT SYSTEM.ITEMPATHDISPLAY FROM SYSTEMINDEX WHERE  (FREETEXT(Contents, '{0}')) AND SCOPE='file:{1}'", sSearchString, sScopePath);
 
@@ -768,6 +771,7 @@ namespace Wrench_FileManager
                                 }
                                 catch
                                 {
+                                    throw;
                                 }
                             }
                         }

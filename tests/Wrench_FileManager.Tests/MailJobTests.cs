@@ -83,6 +83,8 @@ namespace Wrench_FileManager.Tests
             Assert.Contains("<b>Subject:</b>Q&amp;A &lt;1&gt;", sHtml);
             Assert.Contains("<p id='HiddenMailToId'>bob@x.com, dan@x.com</p>", sHtml);
             Assert.EndsWith("</html><p>Hi</p>", sHtml);
+            // The sender's HTML is shown with scripts off.
+            Assert.StartsWith("<html><meta http-equiv='Content-Security-Policy' content=\"script-src 'none'\">", sHtml);
 
             DataRow[] oAtt = oDs.Tables["ATTACHMENTS"].Rows.Cast<DataRow>().ToArray();
             Assert.Equal(new[] { "Report.txt", "b.bin" }, oAtt.Select(o => o["FILE_NAME"].ToString()));
@@ -90,7 +92,7 @@ namespace Wrench_FileManager.Tests
             Assert.All(oAtt, o => Assert.Equal("3", o["MAIL_ID"]));
             Assert.Equal("first", File.ReadAllText(Path.Combine(sOut, ServerFile(oAtt[0]["ATTACHMENT_FILE_PATH"].ToString()))));
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(sOut, ServerFile(oAtt[1]["ATTACHMENT_FILE_PATH"].ToString()))));
-            Assert.Matches(@"^Report_\d\d_\w+_\d\d_\d{6}_\d{3}\.txt$", ServerFile(oAtt[0]["ATTACHMENT_FILE_PATH"].ToString()));
+            Assert.Matches(@"^Report_\d\d_\w+_\d\d_\d{6}_\d{3}_0\.txt$", ServerFile(oAtt[0]["ATTACHMENT_FILE_PATH"].ToString()));
         }
 
         [Fact]

@@ -195,6 +195,8 @@ namespace Wrench_FileManager.Tests
             oDs = Requests(new[] { "1", "3", "old", "" });
             Assert.Equal(-1, moFm.ReadFromWord(sDocx, ref oDs));
             Assert.Single(moBaton.Messages);
+            // The failed read leaves the document closed.
+            using (File.Open(sDocx, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
         }
 
         [Fact]

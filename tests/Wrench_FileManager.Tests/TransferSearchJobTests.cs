@@ -82,6 +82,8 @@ namespace Wrench_FileManager.Tests
             string sText = "chunk based transfer across the satellite file server";
             string sSource = ServerFile(sText);
             string sTarget = Path.Combine(msDir, "chunked.txt");
+            // An older file at the target is replaced, not appended to.
+            File.WriteAllText(sTarget, "older content");
 
             int iRet = moFm.CopyFile(msUrl + "TEMP/" + Path.GetFileName(sSource), sTarget, Mode.ChunkBased, 1, msUrl + "WrenchENTService.asmx", 5, ref msErrors);
 
