@@ -427,11 +427,12 @@ namespace Wrench_FileManager
 
                 // The value is rounded to six decimals by the TEXT format. For example, a raw
                 // result of 0.68753214 comes back as "0.687532".
-                object oRes = oSheet.EvaluateValue("TEXT(BETADIST(" + dValue + "," + 
-                    dAlpha + "," + 
-                    dBeta + "," + 
-                    dLowerBound + "," + 
-                    dUpperBound + "), \"0.000000\")");
+                // The arguments are written with a decimal point, as the formula's comma separates them.
+                object oRes = oSheet.EvaluateValue("TEXT(BETADIST(" + dValue.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + 
+                    dAlpha.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + 
+                    dBeta.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + 
+                    dLowerBound.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + 
+                    dUpperBound.ToString(System.Globalization.CultureInfo.InvariantCulture) + "), \"0.000000\")");
 
                 // If the text does not parse, TryParse sets dResult to 0 and the method still
                 // reports Success.
@@ -494,7 +495,7 @@ namespace Wrench_FileManager
                         case ".XLS":
                         case ".XLSX":
                             //Load an Excel document from the specified file.
-                            workbook.LoadDocument(sSourcePath, DevExpress.Spreadsheet.DocumentFormat.OpenXml);
+                            workbook.LoadDocument(sSourcePath, sExtnsion == ".XLS" ? DevExpress.Spreadsheet.DocumentFormat.Xls : DevExpress.Spreadsheet.DocumentFormat.OpenXml);
 
                             //Save the document as PDF.
                             workbook.ExportToPdf(sTargetPath);
@@ -559,9 +560,6 @@ namespace Wrench_FileManager
                             catch (Exception e)
                             {
                                 moBaton.Messages.Add(e.Message.ToString());
-                                // Any CAD conversion failure terminates the whole process with
-                                // exit code 1. The return below does not run.
-                                Environment.Exit(1);
                                 return (int)eRetCode;
 
                             }
@@ -587,6 +585,8 @@ namespace Wrench_FileManager
             }
             finally
             {
+                oDoc.Dispose();
+                workbook.Dispose();
                 oDoc = null;
                 workbook = null;
                 options = null;
@@ -678,10 +678,11 @@ namespace Wrench_FileManager
             System.Drawing.Printing.PaperSize paperSize, float margin, string outfile, bool embedFonts, short lineWeight, ref string sErr)
         {
             int iRetVal = -1;
+            Stream stream = null;
 
             try
             {
-                Stream stream = File.Create(outfile);
+                stream = File.Create(outfile);
                 PdfExporter exporter = new PdfExporter(stream);
 
                 // Each layout becomes one page of a single PDF, including the Model layout, which
@@ -745,6 +746,10 @@ namespace Wrench_FileManager
             {
                 sErr = oErr.Message;
                 iRetVal = -1;
+            }
+            finally
+            {
+                if (stream != null) stream.Close();
             }
 
             return iRetVal;

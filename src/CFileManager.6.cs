@@ -73,7 +73,7 @@ namespace Wrench_FileManager
                 // second produce the same name, and File.Copy then throws because it does not
                 // overwrite.
                 sFilename = nFileId.ToString() + "_" + moBaton.msLoginName + "_" +
-                DateTime.Now.ToString("yy_MMM_dd_hhmmss_");
+                DateTime.Now.ToString("yy_MMM_dd_HHmmss_");
                 sMainPdfFilepath = Path.Combine(sTempDirectory, sFilename);
                 sCompletePath = Path.Combine(sTempDirectory, Path.GetFileName(drRows[0]["FILE_URL"].ToString()));
                 // The base document is copied to a per-call name before use, and the original
@@ -105,8 +105,7 @@ namespace Wrench_FileManager
                     Path.GetExtension(sOriginalFileName);
                 sCompletePdfFilepath = Path.Combine(sTempDirectory, sConsolidatedFileName);
 
-                // When there are no reviewer rows, nothing is read or written, yet the method
-                // still returns 1 with a URL to a consolidated file that was never created.
+                // When there are no reviewer rows, the base document is the consolidated file.
                 drRows = oDsFileDetails.Tables[0].Select("MAIN_COMMENT = 1");
 
                 if (drRows.Length > 0)
@@ -170,6 +169,8 @@ namespace Wrench_FileManager
                         }
                     }
                 }
+                else
+                    File.Copy(sMainPdfFilepath, sCompletePdfFilepath, true);
 
                 sConsolidatedFileURL = Path.Combine(sServerURL.Substring(0, sServerURL.Length -
                     Path.GetFileName(sServerURL).Length), "TEMP//" + Path.GetFileName(sCompletePdfFilepath));
@@ -182,8 +183,18 @@ namespace Wrench_FileManager
             }
             finally
             {
-                // These references are only set to null here. The temporary copies listed in
-                // sFilePaths are not deleted.
+                // The temporary copies listed in sFilePaths are deleted; a locked one is left.
+                foreach (string sTempCopy in sFilePaths)
+                {
+                    try
+                    {
+                        File.Delete(sTempCopy);
+                    }
+                    catch
+                    {
+
+                    }
+                }
                 oRand = null;
                 sArgs = null;
                 sFilePaths = null;
@@ -356,7 +367,7 @@ namespace Wrench_FileManager
                                     // case-sensitive and Uri.Host is compared in lower case. As a
                                     // side effect, the whole path is lower-cased.
                                     sDestinationPath = sDestinationPath.ToLower();
-                                    sDestinationPath = sDestinationPath.Replace(tempURI.Host.ToLower(), sIpAddress);
+                                    sDestinationPath = new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape(tempURI.Host.ToLower())).Replace(sDestinationPath, sIpAddress, 1);
                                 }
                                 // A server without both a user name and a password is skipped. No
                                 // anonymous connection is attempted.
@@ -476,7 +487,7 @@ namespace Wrench_FileManager
                                 {
                                     Uri tempURI = new Uri(sDestinationPath);
                                     sDestinationPath = sDestinationPath.ToLower();
-                                    sDestinationPath = sDestinationPath.Replace(tempURI.Host.ToLower(), sIpAddress);
+                                    sDestinationPath = new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape(tempURI.Host.ToLower())).Replace(sDestinationPath, sIpAddress, 1);
                                 }
                                 if (!string.IsNullOrWhiteSpace(sUserName) && !string.IsNullOrWhiteSpace(sPassword))
                                 {
@@ -594,7 +605,7 @@ namespace Wrench_FileManager
                                 {
                                     Uri tempURI = new Uri(sDestinationPath);
                                     sDestinationPath = sDestinationPath.ToLower();
-                                    sDestinationPath = sDestinationPath.Replace(tempURI.Host.ToLower(), sIpAddress);
+                                    sDestinationPath = new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape(tempURI.Host.ToLower())).Replace(sDestinationPath, sIpAddress, 1);
                                 }
                                 if (!string.IsNullOrWhiteSpace(sUserName) && !string.IsNullOrWhiteSpace(sPassword))
                                 {
@@ -710,7 +721,7 @@ namespace Wrench_FileManager
                                 {
                                     Uri tempURI = new Uri(sDestinationPath);
                                     sDestinationPath = sDestinationPath.ToLower();
-                                    sDestinationPath = sDestinationPath.Replace(tempURI.Host.ToLower(), sIpAddress);
+                                    sDestinationPath = new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape(tempURI.Host.ToLower())).Replace(sDestinationPath, sIpAddress, 1);
                                 }
                                 if (!string.IsNullOrWhiteSpace(sUserName) && !string.IsNullOrWhiteSpace(sPassword))
                                 {
@@ -825,7 +836,7 @@ namespace Wrench_FileManager
                     bExport = pdfExporter.Export(oFile, null, sXlsPath, sColumns); // xlsx path
 
 
-                    if (File.Exists(sXlsPath))
+                    if (bExport && File.Exists(sXlsPath))
                     {
                         roDsComments = new DataSet();
                         // A read failure is recorded in sError but still returns success. In that
@@ -841,7 +852,7 @@ namespace Wrench_FileManager
                         sConsolidatedFileURL = Path.Combine (sServerURL.Substring(0, sServerURL.Length -
                 Path.GetFileName(sServerURL).Length), "TEMP//" + Path.GetFileName(sXlsPath));
                     }
-                    nReturnValue = 1;
+                    if (bExport) nReturnValue = 1;
                 }
             }
             catch (Exception ex)
@@ -885,6 +896,7 @@ namespace Wrench_FileManager
                 }
                 dataTable.Rows.Add(row);
             }
+            workbook.Dispose();
             
             return dataTable;
         }
@@ -905,8 +917,6 @@ namespace Wrench_FileManager
                 //  - OpenXml Excel files (2007 format; *.xlsx)
                 var reader = ExcelReaderFactory.CreateReader(stream);
 
-                // The reader is not disposed here. Only the stream is closed when the using block
-                // ends.
                 result = reader.AsDataSet(new ExcelDataSetConfiguration()
                 {
                     ConfigureDataTable = (_) => new ExcelDataTableConfiguration()
@@ -914,6 +924,7 @@ namespace Wrench_FileManager
                         UseHeaderRow = true
                     }
                 });
+                reader.Dispose();
 
                 // The result of each spreadsheet is in result.Tables
             }

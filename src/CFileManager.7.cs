@@ -325,6 +325,7 @@ namespace Wrench_FileManager
                         }
                         catch (Exception ex)
                         {
+                            oXL.Quit();
                             throw new Exception(ex.Message);
                         }
                     }

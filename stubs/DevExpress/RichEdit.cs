@@ -11,9 +11,12 @@ namespace DevExpress.XtraRichEdit
 {
     public enum DocumentFormat { Undefined, Doc, OpenXml }
 
-    public class RichEditDocumentServer
+    public class RichEditDocumentServer : System.IDisposable
     {
         private List<string> msParagraphs = new List<string>();
+
+        // Nothing is held open between calls.
+        public void Dispose() { }
 
         public void LoadDocument(string sPath, DocumentFormat eFormat)
         {

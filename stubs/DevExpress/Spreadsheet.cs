@@ -14,18 +14,22 @@ namespace DevExpress.Spreadsheet
 
     public class WorksheetCollection : List<Worksheet> { }
 
-    public class Workbook
+    public class Workbook : IDisposable
     {
         public WorksheetCollection Worksheets { get; } = new WorksheetCollection();
 
+        // The cells are read into memory, so nothing is held open.
+        public void Dispose() { }
+
         public void LoadDocument(string sPath) => LoadDocument(sPath, DocumentFormat.Undefined);
 
-        // ExcelDataReader tells .xls from .xlsx itself, so the format is not needed.
+        // The format picks the reader (OpenXml reads only .xlsx, Xls only binary .xls); Undefined tells them apart from the content.
         public void LoadDocument(string sPath, DocumentFormat eFormat)
         {
             Worksheets.Clear();
             using (FileStream oStream = File.Open(sPath, FileMode.Open, FileAccess.Read))
-            using (IExcelDataReader oReader = ExcelReaderFactory.CreateReader(oStream))
+            using (IExcelDataReader oReader = eFormat == DocumentFormat.OpenXml ? ExcelReaderFactory.CreateOpenXmlReader(oStream)
+                : eFormat == DocumentFormat.Xls ? ExcelReaderFactory.CreateBinaryReader(oStream) : ExcelReaderFactory.CreateReader(oStream))
             {
                 do
                 {

@@ -207,6 +207,16 @@ namespace Wrench_FileManager.Tests
             Assert.Equal(1, moFm.BetaDistribution(0.5, 2, 3, 0, 1, ref dResult, ref sError));
             Assert.Equal(0.6875, dResult);
             Assert.Null(sError);
+
+            // A culture with a decimal comma gives the same result.
+            System.Globalization.CultureInfo oCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(1, moFm.BetaDistribution(0.5, 2, 3, 0, 1, ref dResult, ref sError));
+                Assert.Equal(0.6875, dResult);
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = oCulture; }
         }
 
         [Fact]
@@ -241,6 +251,23 @@ namespace Wrench_FileManager.Tests
             Assert.Contains("Valve", sText);
             Assert.Equal("WRENCH", sAuthor);
             Assert.Empty(moBaton.Messages);
+        }
+
+        [Fact]
+        public void CreatePDF_ReadsALegacyXlsAsBinary()
+        {
+            // A raw BIFF2 worksheet stream: BOF, one LABEL cell, EOF.
+            string sXls = Path.Combine(msDir, "legacy.xls");
+            using (BinaryWriter oW = new BinaryWriter(File.Create(sXls)))
+            {
+                oW.Write(new ushort[] { 0x0009, 4, 0x0002, 0x0010, 0x0004, 8 + 6, 0, 0 }.SelectMany(BitConverter.GetBytes).ToArray());
+                oW.Write(new byte[] { 0, 0, 0, 6 });
+                oW.Write(System.Text.Encoding.ASCII.GetBytes("Legacy"));
+                oW.Write(new ushort[] { 0x000A, 0 }.SelectMany(BitConverter.GetBytes).ToArray());
+            }
+            string sTarget = Path.Combine(msDir, "legacy.pdf");
+            Assert.Equal(1, moFm.CreatePDF(sXls, ref sTarget));
+            Assert.Contains("Legacy", PdfText(sTarget, out _));
         }
 
         [Fact]

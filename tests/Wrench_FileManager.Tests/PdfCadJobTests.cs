@@ -154,7 +154,7 @@ namespace Wrench_FileManager.Tests
         }
 
         [Fact]
-        public void CommentConsolidation_EndsAtLicenceRefusal_OrReturnsUrlWithoutReviewers()
+        public void CommentConsolidation_EndsAtLicenceRefusal_OrCopiesTheBaseWithoutReviewers()
         {
             var oFm = NewFm(out _);
             string sUrl = string.Empty;
@@ -167,6 +167,10 @@ namespace Wrench_FileManager.Tests
             Assert.Equal(1, oFm.CommentConsolidation("http://srv/app/page.aspx", Consolidation(oFm, "96202", false), ref sUrl, ref sError));
             Assert.Empty(sError);
             Assert.Equal("http://srv/app/TEMP//Plan_CONSOLIDATED_pdfcad_B_3.pdf", sUrl);
+            // With no reviewer, the consolidated file is the base document.
+            string sConsolidated = Path.Combine(oFm.GetTempFilePath(), "Plan_CONSOLIDATED_pdfcad_B_3.pdf");
+            moTempFiles.Add(sConsolidated);
+            Assert.Equal(NotesPdf(), File.ReadAllBytes(sConsolidated));
 
             // No base row (MAIN_COMMENT = 0): the failure is reported, not thrown.
             DataSet oDs = Consolidation(oFm, "96203", true);
@@ -187,6 +191,18 @@ namespace Wrench_FileManager.Tests
             Assert.Equal(new object[] { "Alice", "A-101", "keep", "keep" }, oDs.Tables[0].Rows.Cast<DataRow>().Select(r => r["VALUE"]).ToArray());
 
             Assert.Equal(-1, oFm.ReadFromAutocad(Path.Combine(msDir, "missing.dwg"), ref oDs));
+            Assert.Single(oBaton.Messages);
+        }
+
+        [Fact]
+        public void CreatePDF_ReportsADrawingThatCannotBeRead()
+        {
+            string sDwg = Path.Combine(msDir, "empty.dwg");
+            string sPdf = Path.Combine(msDir, "empty.pdf");
+            File.WriteAllText(sDwg, "");
+            var oFm = NewFm(out var oBaton);
+
+            Assert.Equal(-1, oFm.CreatePDF(sDwg, ref sPdf));
             Assert.Single(oBaton.Messages);
         }
 
