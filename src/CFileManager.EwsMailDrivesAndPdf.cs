@@ -606,7 +606,7 @@ namespace Wrench_FileManager
             {
                 // When the drawing's header shows model space, the model is exported on its own.
                 // Otherwise every layout is exported.
-                DxfLayout layout = model.Header.ShowModelSpace ? null : ((WW.Cad.Model.Objects.DxfLayout)model.ActiveLayout);
+                DxfLayout layout = model.Header.ShowModelSpace ? null : model.ActiveLayout;
                 if (layout != null)
                     iRetVal = WriteLayoutToPdf(model, layout, paperSize, margin, outfile, embedFonts, lineWeight, ref sErr);
                 else
@@ -632,8 +632,8 @@ namespace Wrench_FileManager
                 // below with a factor of 72. For Letter, 850 x 1100 becomes 8.5 x 11 inches. With
                 // a 0.5 margin, the drawing fits between 36,36 and 576,756 points, anchored at the
                 // top centre (306,756).
-                float width = (float)paperSize.Width / 100f;
-                float height = (float)paperSize.Height / 100f;
+                float width = paperSize.Width / 100f;
+                float height = paperSize.Height / 100f;
                 double zoom;
                 // The drawing's top-centre point is mapped to the page's top-centre point, and the
                 // scale is chosen to fit the bounds into the margins. The chosen scale is returned
@@ -642,9 +642,9 @@ namespace Wrench_FileManager
                     bounds.Corner1,
                     bounds.Corner2,
                     new WW.Math.Point3D(bounds.Center.X, bounds.Corner2.Y, 0),
-                    new WW.Math.Point3D((WW.Math.Vector3D)(new WW.Math.Vector3D(margin, margin, 0) * 72)),
-                    new WW.Math.Point3D((WW.Math.Vector3D)(new WW.Math.Vector3D((double)width - margin, (double)height - margin, 0) * 72)),
-                    new WW.Math.Point3D((WW.Math.Vector3D)(new WW.Math.Vector3D(width / 2, (double)height - margin, 0)) * 72), out zoom);
+                    new WW.Math.Point3D(new WW.Math.Vector3D(margin, margin, 0) * 72),
+                    new WW.Math.Point3D(new WW.Math.Vector3D((double)width - margin, (double)height - margin, 0) * 72),
+                    new WW.Math.Point3D(new WW.Math.Vector3D(width / 2, (double)height - margin, 0) * 72), out zoom);
                 using (Stream stream = File.Create(outfile))
                 {
                     PdfExporter exporter = new PdfExporter(stream);
@@ -702,18 +702,18 @@ namespace Wrench_FileManager
                     WW.Math.Bounds3D bounds = calculator.Bounds;
                     // Layouts with no entities or zero extent are skipped. Computing a scale for
                     // empty bounds would not give a usable transform.
-                    if (bounds.Initialized && !bounds.Delta.Equals((object)WW.Math.Vector3D.Zero))
+                    if (bounds.Initialized && !bounds.Delta.Equals(WW.Math.Vector3D.Zero))
                     {
-                        float width = (float)paperSize.Width / 100f;
-                        float height = (float)paperSize.Height / 100f;
+                        float width = paperSize.Width / 100f;
+                        float height = paperSize.Height / 100f;
                         double zoom;
                         WW.Math.Matrix4D modelTransform = DxfUtil.GetScaleTransform(
                             bounds.Corner1,
                             bounds.Corner2,
                             new WW.Math.Point3D(bounds.Center.X, bounds.Corner2.Y, 0),
-                            new WW.Math.Point3D((WW.Math.Vector3D)(new WW.Math.Vector3D(margin, margin, 0) * 72)),
-                            new WW.Math.Point3D((WW.Math.Vector3D)(new WW.Math.Vector3D((double)width - margin, (double)height - margin, 0) * 72)),
-                            new WW.Math.Point3D((WW.Math.Vector3D)(new WW.Math.Vector3D(width / 2, (double)height - margin, 0)) * 72), out zoom);
+                            new WW.Math.Point3D(new WW.Math.Vector3D(margin, margin, 0) * 72),
+                            new WW.Math.Point3D(new WW.Math.Vector3D((double)width - margin, (double)height - margin, 0) * 72),
+                            new WW.Math.Point3D(new WW.Math.Vector3D(width / 2, (double)height - margin, 0) * 72), out zoom);
                         exporter.ExportLayers = true;
                         exporter.UseMultipleLayers = false;
                         exporter.EmbedFonts = embedFonts;
@@ -721,8 +721,8 @@ namespace Wrench_FileManager
                         // whatever colours the drawing uses.
                         GraphicsConfig gConfig = new GraphicsConfig((WW.Drawing.ArgbColor)System.Drawing.Color.White)
                         {
-                            DefaultLineWeight = (short)0,
-                            FixedForegroundColor = new WW.Drawing.ArgbColor?((WW.Drawing.ArgbColor)System.Drawing.Color.Black)
+                            DefaultLineWeight = 0,
+                            FixedForegroundColor = (WW.Drawing.ArgbColor)System.Drawing.Color.Black
                         };
                         if (layout.Name == "Model")
                         {
