@@ -36,7 +36,6 @@ namespace Wrench_FileManager
             string sOriginalFileName = string.Empty;
             string sCompletePdfFilepath = string.Empty;
             string sCompletePath = string.Empty;
-            string sTempFilesDirectory = string.Empty;
             string sFilename = string.Empty;
             string sErrorDetail = "";
             int nReturnValue = -1;
@@ -89,9 +88,6 @@ namespace Wrench_FileManager
 
                 }
                 sFilePaths.Add(sMainPdfFilepath);
-
-                sTempFilesDirectory = Path.Combine(Path.GetDirectoryName(sMainPdfFilepath),
-                    Path.GetFileNameWithoutExtension(sMainPdfFilepath));
 
                 // path of the file to create
 
@@ -789,7 +785,6 @@ namespace Wrench_FileManager
         {
 
             int nReturnValue = -1;
-            string sPdfFilepath = string.Empty;
             string sTempFilesDirectory = string.Empty;
 
             try
@@ -818,7 +813,6 @@ namespace Wrench_FileManager
 
                 // path of the file to be processed
                 string fullPath = Path.Combine(sTempFilesDirectory, Path.GetFileName(sFileUrl));
-                sPdfFilepath = fullPath;
                 bool bExport = false;
 
                 using (FileStream oFile = new FileStream(fullPath, FileMode.Open, FileAccess.Read))
@@ -944,7 +938,6 @@ namespace Wrench_FileManager
         {
 
             int nReturnValue = -1;
-            string sPdfFilepath = string.Empty;
             string sTempFilesDirectory = string.Empty;
             string rxmldata = string.Empty;
             string[] revitComments = null;
@@ -956,7 +949,6 @@ namespace Wrench_FileManager
 
                 // path of the file to be processed
                 string fullPath = Path.Combine(sTempFilesDirectory, Path.GetFileName(sFileUrl));
-                sPdfFilepath = fullPath;
                 if (File.Exists(fullPath))
                 {
                     string xml = File.ReadAllText(fullPath);

@@ -413,12 +413,10 @@ namespace Wrench_FileManager
             int iStatus = -1;
 
             int iIndexEnd = 0;
-            int i1 = 0;
-            int index2 = 0;
+            int iContentEnd = 0;
             try
             {
-                index2 = sStringContent.Length;
-                i1 = index2;
+                iContentEnd = sStringContent.Length;
                 int index1 = 0;
                 while (true)
                 {
@@ -433,10 +431,10 @@ namespace Wrench_FileManager
                     iIndexEnd = sStringContent.IndexOf(sEndString, index1);
 
                     //This is for Temporary Solution when end string not available in found string
-                    if (i1 > 0 && iIndexEnd < 0)
+                    if (iContentEnd > 0 && iIndexEnd < 0)
                     {
-                        iIndexEnd = i1;
-                        i1 = 0;
+                        iIndexEnd = iContentEnd;
+                        iContentEnd = 0;
                     }
 
                     if (iIndexEnd < 0)
@@ -591,7 +589,6 @@ namespace Wrench_FileManager
         public int ReadFromPDF(string sSourcePath, ref DataSet oDsResult)
         {
             CEnumerator.ReturnCode eReturnCode = CEnumerator.ReturnCode.Failure;
-            string sPrevLocation = string.Empty;
             DataTable pdfFieldDataTable = new DataTable();
             string sValue = string.Empty;
             List<string> slstValues = new List<string>();

@@ -219,7 +219,7 @@ namespace Wrench_FileManager
                             }
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         moBaton.Messages.Add(Wrench_MessageBank.CMsgManager.GetMessage(Wrench_Shared.CEnumerator.Modules.FILEMANAGER, 43, null, (int)CEnumerator.ErrorType.Error));
                         return eRetCode;
@@ -302,7 +302,7 @@ namespace Wrench_FileManager
                 // written.
                 File.AppendAllText(sPath, sContents);
             }
-            catch (Exception oEx)
+            catch (Exception)
             {
             }
             finally
@@ -321,7 +321,7 @@ namespace Wrench_FileManager
                 oLock.WaitOne();
                 File.WriteAllText(sPath, sContents);
             }
-            catch (Exception oEx)
+            catch (Exception)
             {
             }
             finally
@@ -344,9 +344,9 @@ namespace Wrench_FileManager
                 // WNetAddConnection2 takes the password before the user name, which is why the
                 // arguments appear in this order. The Win32 result code is discarded and
                 // exceptions are swallowed.
-                int ret = WNetAddConnection2(myReNetResource, sPassWord, sUserName, 0);
+                WNetAddConnection2(myReNetResource, sPassWord, sUserName, 0);
             }
-            catch (Exception oEx)
+            catch (Exception)
             {
             }
         }
@@ -357,7 +357,6 @@ namespace Wrench_FileManager
         /// </summary>
         public static void IsDriveMapped(string sDriveLetter)
         {
-            int ret = -1;
             try
             {
                 string[] drivelist = Environment.GetLogicalDrives();
@@ -368,12 +367,12 @@ namespace Wrench_FileManager
                     // upper-case letters, so a lower-case letter never matches.
                     if (sDriveLetter + ":\\" == drivelist[q].ToString())
                     {
-                        ret = DisconnectNetworkDrive(sDriveLetter, true);
+                        DisconnectNetworkDrive(sDriveLetter, true);
 
                     }
                 }
             }
-            catch (Exception oEx)
+            catch (Exception)
             {
             }
         }
@@ -397,7 +396,7 @@ namespace Wrench_FileManager
                     ret = WNetCancelConnection2(sDriveLetter + ":", 0, 0);
                 }
             }
-            catch (Exception oEx)
+            catch (Exception)
             {
                 ret = iRetVal;
             }
@@ -458,15 +457,8 @@ namespace Wrench_FileManager
         public int CreatePDF(string sSourcePath, ref string sTargetPath)
         {
             int iRetVal = -1;
-            string sRetStr = string.Empty;
             CEnumerator.ReturnCode eRetCode = CEnumerator.ReturnCode.Failure;
             string sExtnsion = string.Empty;
-            string sSourceFilePath = string.Empty;
-            string sTargetFilePath = string.Empty;
-            string sNewFileName = string.Empty;
-            string[] sSplit = new string[2];
-            DataSet oDs = new DataSet();
-            string sExcelFilePath = string.Empty;
 
             //Setup the workbook.
             DevExpress.Spreadsheet.Workbook workbook = new DevExpress.Spreadsheet.Workbook();
@@ -528,7 +520,6 @@ namespace Wrench_FileManager
                             break;
                         case ".DWG":
                             iRetVal = -1;
-                            sRetStr = string.Empty;
                             oModel = null;
                             string sInputPath = string.Empty;
                             string sOutputFormat = string.Empty;
@@ -550,7 +541,6 @@ namespace Wrench_FileManager
                                 // margins.
                                 oPageSize = PaperSizes.GetPaperSize(PaperKind.Letter);
                                 fMargins = 0.5f;
-                                string sAutocadFileNameWithoutExtn = Path.GetFileNameWithoutExtension(Path.GetFullPath(sInputPath));
 
                                 iRetVal = WriteDefaultLayoutToPdf(oModel, oPageSize, fMargins, sTargetPath, true, 1, sOutputFormat, ref sErr);
                                 

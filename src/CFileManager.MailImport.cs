@@ -28,7 +28,6 @@ namespace Wrench_FileManager
             string sFilePath = string.Empty;
             string sFileServerPath = string.Empty;
             List<string> sParameters = null;
-            string sMailmessage_MailBody = string.Empty;
             CEnumerator.ReturnCode oRetCode = CEnumerator.ReturnCode.Failure;
             string sFileName = string.Empty;
 
@@ -55,7 +54,6 @@ namespace Wrench_FileManager
                 {
                     File.WriteAllText(sFilePath, "<pre>" + HeaderDetails + HttpUtility.HtmlEncode(mMessage.BodyPlainText) + "</pre>");                    
                 }
-                sMailmessage_MailBody = sFilePath;
 
                 sFileServerPath = Path.Combine(sCurrentServerURL.Substring(0, sCurrentServerURL.Length - Path.GetFileName(sCurrentServerURL).Length), "TEMP//" + Path.GetFileName(sFilePath));
                 oDrMail = oDsMailDetails.Tables["MAIL_DETAILS"].NewRow();

@@ -190,9 +190,6 @@ namespace Wrench_FileManager
         /// </summary>
         public int ExportToExcel(DataTable table, string destination)
         {
-            int iRes = -1;
-            DataSet ds = new DataSet();
-
             try
             {
                 // SpreadsheetDocument.Create overwrites an existing file, and disposing the
@@ -264,7 +261,7 @@ namespace Wrench_FileManager
             }
 
 
-            return iRes = 1;
+            return 1;
         }
 
         public int ExportToExcelNotUsed(DataTable dtDataTable, string ExcelFilePath)
@@ -358,8 +355,6 @@ namespace Wrench_FileManager
         {
             int iRes = -1;
             int iFileArrayLength = 0;
-            string sDate = string.Empty;
-            string sfDate = string.Empty;
 
             try
             {

@@ -214,7 +214,6 @@ namespace Wrench_FileManager
             string sTempDir = string.Empty;
             string sSourceFileNameWithPath = string.Empty;
             string sMsg = string.Empty;
-            string sFileName;
             string[] ssErrorList = null;
             bool bDownLoadCompleted = false;
             byte[] rbFile = null;
@@ -348,7 +347,6 @@ namespace Wrench_FileManager
             {
                 sErrorMsg = null;
                 sMsg = null;
-                sFileName = null;
                 ssErrorList = null;
                 oDataStream = null;
                 if (oTargetDataStream != null) oTargetDataStream.Close();
@@ -691,7 +689,6 @@ namespace Wrench_FileManager
             string sSQLQueryString = string.Empty;
             string sMessage = string.Empty;
             string sConnectionString = "Provider=Search.CollatorDSO;" + "Extended Properties=" + "\"" + "Application=Windows" + "\"";
-            char ch34 = (char)34;
             System.Collections.Generic.List<string> sArrMsgCodes = new System.Collections.Generic.List<string>();
             string sComputerName = string.Empty;
             string sScopePath = string.Empty;
@@ -717,7 +714,7 @@ namespace Wrench_FileManager
                 sSearchCriteria = sSearchCriteria.Replace("[", "[[]").Replace("_", "[_]").Replace("@", "[@]");
                 sSearchCriteria = sSearchCriteria.Replace("'", "''").Trim().ToString();
 
-                sSearchString = ch34 + sSearchCriteria + "*" + ch34;
+                sSearchString = "\"" + sSearchCriteria + "*\"";
 
                 if (sComputerName.Length > 0)
                     sSQLQueryString = string.Format("SELECT SYSTEM.ITEMPATHDISPLAY FROM \"{2}\".SYSTEMINDEX WHERE  (FREETEXT(Contents, '{0}') OR CONTAINS(Contents, '{0}') ) AND SCOPE='file:{1}'", sSearchString, "///" + sScopePath, sComputerName);

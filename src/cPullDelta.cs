@@ -19,8 +19,6 @@ namespace Wrench_FileManager
         public int DeltaSync(string sSourcefileName, string sSourcePath, string sDestPath, ref string sErr)
         {
             WriteLog("DeltaSync() Start");
-            string result = string.Empty;
-            result = sSourcePath;
             System.Guid sourceReplicaId;
             System.Guid destinationReplicaId;
             //string as source path
@@ -44,7 +42,6 @@ namespace Wrench_FileManager
                 string fileNameToExclude = string.Empty;
                 Microsoft.Synchronization.Files.FileSyncOptions fileSyncOption;
                 Microsoft.Synchronization.Files.FileSyncScopeFilter filter;
-                bool isCreateFolder = true;
 
 
                 // CompareFileStreams makes change detection compare file contents, not only size
@@ -338,7 +335,7 @@ namespace Wrench_FileManager
                 objWriteFile.AppendAllTextIntoFile(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RevitSyncLogUtility" + System.DateTime.Now.ToString("yyyy_MMM_dd") + ".txt"),
                 System.DateTime.Now.ToString("dd-MMM-yyyy HH:mm") + "\t" + vsMsg + System.Environment.NewLine);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             finally
@@ -357,7 +354,7 @@ namespace Wrench_FileManager
                 objWriteFile.AppendAllTextIntoFile(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RevitSynchronizedFilesUtility" + System.DateTime.Now.ToString("yyyy_MMM_dd") + ".txt"),
                 System.DateTime.Now.ToString("dd-MMM-yyyy HH:mm") + "\t" + vsMsg + System.Environment.NewLine);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             finally
@@ -375,7 +372,7 @@ namespace Wrench_FileManager
                 objWriteFile.AppendAllTextIntoFile(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RevitSynchronizedFilesUtility" + System.DateTime.Now.ToString("yyyy_MMM_dd") + ".txt"),
                 System.DateTime.Now.ToString("dd-MMM-yyyy HH:mm") + "\t" + vsMsg + System.Environment.NewLine);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             finally

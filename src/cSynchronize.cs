@@ -28,7 +28,7 @@ namespace Wrench_FileManager
                 objWriteFile.AppendAllTextIntoFile(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RevitSyncLog" + System.DateTime.Now.ToString("yyyy_MMM_dd") + ".txt"),
                     System.DateTime.Now.ToString("dd-MMM-yyyy HH:mm") + "\t" + vsMsg + System.Environment.NewLine);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             finally
