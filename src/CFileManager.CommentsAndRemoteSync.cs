@@ -316,7 +316,7 @@ namespace Wrench_FileManager
                 // the parent directory, which is the destination, and the last segment, which is
                 // the primary file name.
                 sInputdirectoryPath = oDsInput.Tables["INPUT_DIRECTORY"].Rows[0]["DIRECTORY_PATH"].ToString();
-                cDeltaSecurity CdeltaSecurity = new cDeltaSecurity();
+                cDeltaSecurity oDeltaSecurity = new cDeltaSecurity();
                 if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\ServerDetails.xml"))
                 {
                     if (!string.IsNullOrEmpty(sInputdirectoryPath))
@@ -343,10 +343,10 @@ namespace Wrench_FileManager
                                 sDestinationPath = sPrimaryDestinationDir;
                                 string serverName = drServerDetail[nIndex]["SERVERNAME"].ToString();
 
-                                CdeltaSecurity.WriteLog("UserName    :" + sUserName);
-                                CdeltaSecurity.WriteLog("Domain    :" + sDomain);
-                                CdeltaSecurity.WriteLog("SourceIP    :" + sIpAddress);
-                                CdeltaSecurity.WriteLog("SERVERNAME    :" + serverName);
+                                oDeltaSecurity.WriteLog("UserName    :" + sUserName);
+                                oDeltaSecurity.WriteLog("Domain    :" + sDomain);
+                                oDeltaSecurity.WriteLog("SourceIP    :" + sIpAddress);
+                                oDeltaSecurity.WriteLog("SERVERNAME    :" + serverName);
 
                                 // These assignments set static members, so every cDeltaSecurity
                                 // instance sees the server that was processed last.
@@ -386,22 +386,22 @@ namespace Wrench_FileManager
                                     }
                                     catch (Exception exNetwork)
                                     {
-                                        cSynchronize cSync = new cSynchronize();
-                                        cSync.WriteLog(exNetwork.ToString());
+                                        cSynchronize oSync = new cSynchronize();
+                                        oSync.WriteLog(exNetwork.ToString());
                                     }
                                     // The connection lasts only for the sync call and is released
                                     // when the using block is disposed.
                                     using (new NetworkConnection(sDestinationPath, networkCredential))
                                     {
                                        
-                                            int retval = CdeltaSecurity.DeltaSyncThread(sPrimaryDestinationFileName,
+                                            int retval = oDeltaSecurity.DeltaSyncThread(sPrimaryDestinationFileName,
                                                          sPrimaryDestinationDir, sDestinationPath, ref sErrorMsg);
                                             if (retval == (int)ReturnCode.SuccessCode)
                                             {
                                             }
                                             else
                                             {
-                                                CdeltaSecurity.WriteLog("Delta sync error ############   " + sErrorMsg);
+                                                oDeltaSecurity.WriteLog("Delta sync error ############   " + sErrorMsg);
 
                                             }
 
@@ -417,8 +417,8 @@ namespace Wrench_FileManager
             }
             catch (Exception ex)
             {
-                cDeltaSecurity CdeltaSecurity = new cDeltaSecurity();
-                CdeltaSecurity.WriteLog(" Exception    -:" + ex.ToString());
+                cDeltaSecurity oDeltaSecurity = new cDeltaSecurity();
+                oDeltaSecurity.WriteLog(" Exception    -:" + ex.ToString());
                 return ReturnCode.GeneralFailureCode;
             }
         }
@@ -449,7 +449,7 @@ namespace Wrench_FileManager
 
                 string sInputdirectoryPath = "";
                 sInputdirectoryPath = oDsInput.Tables["INPUT_DIRECTORY"].Rows[0]["DIRECTORY_PATH"].ToString();
-                cPullDelta cPullDeltaChanges = new cPullDelta();
+                cPullDelta oPullDelta = new cPullDelta();
                 sErrorMsg = sError;
                 if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\ServerDetails.xml"))
                 {
@@ -475,10 +475,10 @@ namespace Wrench_FileManager
                                 sDestinationPath = sPrimaryDestinationDir;
                                 string serverName = drServerDetail[nIndex]["SERVERNAME"].ToString();
 
-                                cPullDeltaChanges.WriteLog("UserName    :" + sUserName);
-                                cPullDeltaChanges.WriteLog("Domain    :" + sDomain);
-                                cPullDeltaChanges.WriteLog("SourceIP    :" + sIpAddress);
-                                cPullDeltaChanges.WriteLog("SERVERNAME    :" + serverName);
+                                oPullDelta.WriteLog("UserName    :" + sUserName);
+                                oPullDelta.WriteLog("Domain    :" + sDomain);
+                                oPullDelta.WriteLog("SourceIP    :" + sIpAddress);
+                                oPullDelta.WriteLog("SERVERNAME    :" + serverName);
                                 if (!string.IsNullOrWhiteSpace(sIpAddress))
                                 {
                                     Uri tempURI = new Uri(sDestinationPath);
@@ -501,8 +501,8 @@ namespace Wrench_FileManager
                                     }
                                     catch (Exception exNetwork)
                                     {
-                                        cSynchronize cSync = new cSynchronize();
-                                        cSync.WriteLog(exNetwork.ToString());
+                                        cSynchronize oSync = new cSynchronize();
+                                        oSync.WriteLog(exNetwork.ToString());
                                     }
                                     using (new NetworkConnection(sDestinationPath, networkCredential))
                                     {
@@ -511,14 +511,14 @@ namespace Wrench_FileManager
                                         // The argument order here is file name, destination path,
                                         // then primary directory. This differs from
                                         // DeltaSyncThread in the push methods.
-                                        int retval = cPullDeltaChanges.DeltaSync(sPrimaryDestinationFileName,
+                                        int retval = oPullDelta.DeltaSync(sPrimaryDestinationFileName,
                                             sDestinationPath, sPrimaryDestinationDir, ref sErrorMsg);
                                         if (retval == (int)ReturnCode.SuccessCode)
                                         {
                                         }
                                         else
                                         {
-                                            cPullDeltaChanges.WriteLog("Delta sync error ############   " + sErrorMsg);
+                                            oPullDelta.WriteLog("Delta sync error ############   " + sErrorMsg);
 
                                         }
 
@@ -534,8 +534,8 @@ namespace Wrench_FileManager
             catch (Exception ex)
             {
                 // Exceptions are written to the cDeltaSecurity log, not the cPullDelta log.
-                cDeltaSecurity CdeltaSecurity = new cDeltaSecurity();
-                CdeltaSecurity.WriteLog(" Exception    -:" + ex.ToString());
+                cDeltaSecurity oDeltaSecurity = new cDeltaSecurity();
+                oDeltaSecurity.WriteLog(" Exception    -:" + ex.ToString());
                 return ReturnCode.GeneralFailureCode;
             }
         }
@@ -565,7 +565,7 @@ namespace Wrench_FileManager
                 string sInputdirectoryPath = "";
                 sInputdirectoryPath = oDsInput.Tables["INPUT_DIRECTORY"].Rows[0]["DIRECTORY_PATH"].ToString();
                 sErrorMsg = sError;
-                cAddDocumentToRemoteServers addRemoteoServer = new cAddDocumentToRemoteServers();
+                cAddDocumentToRemoteServers oAddDocumentToRemoteServers = new cAddDocumentToRemoteServers();
                 if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\ServerDetails.xml"))
                 {
                     if (!string.IsNullOrEmpty(sInputdirectoryPath))
@@ -593,10 +593,10 @@ namespace Wrench_FileManager
                                 cDeltaSecurity.Password = sPassword;
                                 cDeltaSecurity.SourceIP = sIpAddress;
                                 cDeltaSecurity.UserName = sUserName;
-                                addRemoteoServer.WriteLog("UserName    :" + sUserName);
-                                addRemoteoServer.WriteLog("Domain    :" + sDomain);
-                                addRemoteoServer.WriteLog("SourceIP    :" + sIpAddress);
-                                addRemoteoServer.WriteLog("SERVERNAME    :" + serverName);
+                                oAddDocumentToRemoteServers.WriteLog("UserName    :" + sUserName);
+                                oAddDocumentToRemoteServers.WriteLog("Domain    :" + sDomain);
+                                oAddDocumentToRemoteServers.WriteLog("SourceIP    :" + sIpAddress);
+                                oAddDocumentToRemoteServers.WriteLog("SERVERNAME    :" + serverName);
                                 if (!string.IsNullOrWhiteSpace(sIpAddress))
                                 {
                                     Uri tempURI = new Uri(sDestinationPath);
@@ -619,22 +619,22 @@ namespace Wrench_FileManager
                                     }
                                     catch (Exception exNetwork)
                                     {
-                                        cSynchronize cSync = new cSynchronize();
-                                        cSync.WriteLog(exNetwork.ToString());
+                                        cSynchronize oSync = new cSynchronize();
+                                        oSync.WriteLog(exNetwork.ToString());
                                     }
                                     using (new NetworkConnection(sDestinationPath, networkCredential))
                                     {
                                         
 
                                           
-                                            int retval = addRemoteoServer.DeltaSyncThread(sPrimaryDestinationFileName, 
+                                            int retval = oAddDocumentToRemoteServers.DeltaSyncThread(sPrimaryDestinationFileName, 
                                                 sPrimaryDestinationDir, sDestinationPath, ref sErrorMsg);
                                             if (retval == (int)ReturnCode.SuccessCode)
                                             {
                                             }
                                             else
                                             {
-                                                addRemoteoServer.WriteLog("Delta sync error ############   " + sErrorMsg);
+                                                oAddDocumentToRemoteServers.WriteLog("Delta sync error ############   " + sErrorMsg);
 
                                             }
 
@@ -650,8 +650,8 @@ namespace Wrench_FileManager
             }
             catch (Exception ex)
             {
-                cDeltaSecurity CdeltaSecurity = new cDeltaSecurity();
-                CdeltaSecurity.WriteLog(" Exception    -:" + ex.ToString());
+                cDeltaSecurity oDeltaSecurity = new cDeltaSecurity();
+                oDeltaSecurity.WriteLog(" Exception    -:" + ex.ToString());
                 return ReturnCode.GeneralFailureCode;
             }
         }
@@ -684,7 +684,7 @@ namespace Wrench_FileManager
                 sErrorMsg = sError;
                 sInputdirectoryPath = oDsInput.Tables["INPUT_DIRECTORY"].Rows[0]["DIRECTORY_PATH"].ToString();
 
-                cAddDocumentToRemoteServers addRemoteoServer = new cAddDocumentToRemoteServers();
+                cAddDocumentToRemoteServers oAddDocumentToRemoteServers = new cAddDocumentToRemoteServers();
 
                 if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "\\ServerDetails.xml"))
                 {
@@ -709,10 +709,10 @@ namespace Wrench_FileManager
                                 sDestinationPath = sPrimaryDestinationDir;
                                 string serverName = drServerDetail[nIndex]["SERVERNAME"].ToString();
 
-                                addRemoteoServer.WriteLog("UserName    :" + sUserName);
-                                addRemoteoServer.WriteLog("Domain    :" + sDomain);
-                                addRemoteoServer.WriteLog("SourceIP    :" + sIpAddress);
-                                addRemoteoServer.WriteLog("SERVERNAME    :" + serverName);
+                                oAddDocumentToRemoteServers.WriteLog("UserName    :" + sUserName);
+                                oAddDocumentToRemoteServers.WriteLog("Domain    :" + sDomain);
+                                oAddDocumentToRemoteServers.WriteLog("SourceIP    :" + sIpAddress);
+                                oAddDocumentToRemoteServers.WriteLog("SERVERNAME    :" + serverName);
                                 if (!string.IsNullOrWhiteSpace(sIpAddress))
                                 {
                                     Uri tempURI = new Uri(sDestinationPath);
@@ -735,8 +735,8 @@ namespace Wrench_FileManager
                                     }
                                     catch (Exception exNetwork)
                                     {
-                                        cSynchronize cSync = new cSynchronize();
-                                        cSync.WriteLog(exNetwork.ToString());
+                                        cSynchronize oSync = new cSynchronize();
+                                        oSync.WriteLog(exNetwork.ToString());
                                     }
                                     using (new NetworkConnection(sDestinationPath, networkCredential))
                                     {

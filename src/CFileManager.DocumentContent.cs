@@ -475,7 +475,7 @@ namespace Wrench_FileManager
             List<string> sError;
             MailMessage oMailMessage = new MailMessage();
             string sBody = string.Empty;
-            EmailAddress oEmailAddress_To;
+            EmailAddress oEmailAddress_From;
             List<string> lstToRecientsAdded = new List<string>();
             List<string> lstCCRecientsAdded = new List<string>();
             try
@@ -496,8 +496,8 @@ namespace Wrench_FileManager
                 if (oDsCorrDetails.Tables["DOC_DETAILS"].Rows[0]["APPROVED_ON"].ToString().Trim().Length > 0)
                     oMailMessage.Date = DateTime.Parse(oDsCorrDetails.Tables["DOC_DETAILS"].Rows[0]["APPROVED_ON"].ToString());
 
-                oEmailAddress_To = new EmailAddress(oDsCorrDetails.Tables["DOC_DETAILS"].Rows[0]["MAIL_FROM"].ToString());
-                oMailMessage.From = oEmailAddress_To;
+                oEmailAddress_From = new EmailAddress(oDsCorrDetails.Tables["DOC_DETAILS"].Rows[0]["MAIL_FROM"].ToString());
+                oMailMessage.From = oEmailAddress_From;
 
                 for (int i = 0; i < oDsCorrDetails.Tables["CORRESPONDENCE_RECIENTS"].Rows.Count; i++)
                 {

@@ -182,10 +182,10 @@ namespace Wrench_FileManager
                             //Bind method allows to get full mail object by its item Id (item Id is a property of MimeProperties object)
                             //Since this is an EWS generic method, to get mail data, Exchange 2007 EmailMessage object should be used 
                             //that is a wrapper of EWS generic methods
-                            EmailMessage ItemWithAttachments = EmailMessage.Bind(oEws.Service, new ItemId(sLastUploadedMailId));
+                            EmailMessage oLastUploadedMail = EmailMessage.Bind(oEws.Service, new ItemId(sLastUploadedMailId));
                             // The comparison is strictly greater than the last uploaded mail's
                             // received time, so only mails that arrived later are searched for.
-                            Microsoft.Exchange.WebServices.Data.SearchFilter oSearchFilter = new Microsoft.Exchange.WebServices.Data.SearchFilter.IsGreaterThan(Microsoft.Exchange.WebServices.Data.ItemSchema.DateTimeReceived, ItemWithAttachments.DateTimeReceived);
+                            Microsoft.Exchange.WebServices.Data.SearchFilter oSearchFilter = new Microsoft.Exchange.WebServices.Data.SearchFilter.IsGreaterThan(Microsoft.Exchange.WebServices.Data.ItemSchema.DateTimeReceived, oLastUploadedMail.DateTimeReceived);
                             
                             //We need this to search in specified folder in the search filter, the mail last uploaded mail date- so that we can get to know the mails arrived after this date.
                             oEwsItemList = oEws.Search(oInboxFolderId, oSearchFilter);
@@ -194,7 +194,7 @@ namespace Wrench_FileManager
                             // received time and the bound item could still show up in the results.
                             for (int iMailIndx = oEwsItemList.Count - 1; iMailIndx >= 0; iMailIndx--)
                             {
-                                if (ItemWithAttachments != null && oEwsItemList[iMailIndx].Id.ToString() != ItemWithAttachments.Id.ToString())
+                                if (oLastUploadedMail != null && oEwsItemList[iMailIndx].Id.ToString() != oLastUploadedMail.Id.ToString())
                                 {
                                     MailBee.EwsMail.EwsItem oEwsItem = oEwsItemList[iMailIndx];
                                     oEmail = oEws.DownloadEntireMessage(oEwsItem.Id);
@@ -210,7 +210,7 @@ namespace Wrench_FileManager
                                     // received time differs from the last uploaded mail's. A run
                                     // therefore imports only mails sharing that timestamp, plus
                                     // that one mail.
-                                    if (oEmail.DateReceived != ItemWithAttachments.DateTimeReceived)
+                                    if (oEmail.DateReceived != oLastUploadedMail.DateTimeReceived)
                                     {
                                         break;
                                     }

@@ -43,7 +43,7 @@ namespace Wrench_FileManager
             RESOURCETYPE_PRINT = 0x00000002,
             RESOURCETYPE_RESERVED = 0x00000003,
         }
-        private class JsonList
+        private class JsonComment
         {
             public string Content { get; set; }
             public string Page { get; set; }
@@ -114,7 +114,7 @@ namespace Wrench_FileManager
                     string json = System.IO.File.ReadAllText(sFilePath);
                     // A JSON literal null yields a null list, which is handled by the check below
                     // rather than by an exception.
-                    var jsonObject = Newtonsoft.Json.JsonConvert.DeserializeObject<List<JsonList>>(json);
+                    var jsonObject = Newtonsoft.Json.JsonConvert.DeserializeObject<List<JsonComment>>(json);
 
                     if (jsonObject != null && jsonObject.Count > 0)
                     {
