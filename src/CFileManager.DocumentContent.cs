@@ -574,7 +574,7 @@ namespace Wrench_FileManager
             {
                 sError = new List<string>();
                 sError.Add(ex.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Correspondence, 1, sError, 1));
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Correspondence, 1, sError, (int)CEnumerator.ErrorType.Error));
             }
             finally { sError = null; }
             return iResult;

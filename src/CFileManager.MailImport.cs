@@ -35,7 +35,7 @@ namespace Wrench_FileManager
             {
                 if (sTempPath.Length <= 0 || sMailServerUID.Length <= 0)
                 {
-                    throw new Wrench_Shared.NucleusException(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.NO_INPUT_MSG, null, 1));
+                    throw new Wrench_Shared.NucleusException(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.NO_INPUT_MSG, null, (int)CEnumerator.ErrorType.Error));
                 }
                 string sFromHtml = HttpUtility.HtmlEncode(mMessage.From.AsString);
                 string sToHtml = HttpUtility.HtmlEncode(Convert.ToString(mMessage.To));
@@ -104,7 +104,7 @@ namespace Wrench_FileManager
             {
                 sParameters = new List<string>();
                 sParameters.Add(ex.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.IMAP_MAIL_SYNC_FAILED, sParameters, 1));
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.IMAP_MAIL_SYNC_FAILED, sParameters, (int)CEnumerator.ErrorType.Error));
             }
             finally
             {
@@ -136,12 +136,12 @@ namespace Wrench_FileManager
                 #region "Validations"
                 if (oDsInput == null || oDsInput.Tables.Count <= 0 || !(oDsInput.Tables["INPUT_MAIN"].Rows.Count > 0))
                 {
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.NO_INPUT_MSG, null, 1));
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.NO_INPUT_MSG, null, (int)CEnumerator.ErrorType.Error));
                     return oRetcode;
                 }
                 if (sMailServerName == null || string.IsNullOrEmpty(sMailServerName) || sMailServerName.Length == 0 || sMailPort == null || string.IsNullOrEmpty(sMailPort) || sMailPort.Length == 0 || sEmailId == null || string.IsNullOrEmpty(sEmailId) || sEmailId.Length == 0 || sEmailPassword == null || string.IsNullOrEmpty(sEmailPassword) || sEmailPassword.Length == 0)
                 {
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.NO_INPUT_MSG, null, 1));
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.NO_INPUT_MSG, null, (int)CEnumerator.ErrorType.Error));
                     return oRetcode;
                 }
                 #endregion
@@ -151,7 +151,7 @@ namespace Wrench_FileManager
                 blogin = mImap.Connect(sMailServerName, Convert.ToInt32(sMailPort));
                 if (!blogin)
                 {
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.INVALID_MAIL_SERVER, null, 1));
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.INVALID_MAIL_SERVER, null, (int)CEnumerator.ErrorType.Error));
                     return oRetcode;
                 }
 
@@ -159,7 +159,7 @@ namespace Wrench_FileManager
                 {
                     if (!mImap.Login(sEmailId, sEmailPassword))
                     {
-                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.INVALID_MAIL_CREDENTIALS, null, 1));
+                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.INVALID_MAIL_CREDENTIALS, null, (int)CEnumerator.ErrorType.Error));
                         return oRetcode;
                     }
                 }
@@ -170,7 +170,7 @@ namespace Wrench_FileManager
 
                     else
                          moBaton.Messages.Add(ex.Message);
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.INVALID_MAIL_CREDENTIALS, null, 1));
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.INVALID_MAIL_CREDENTIALS, null, (int)CEnumerator.ErrorType.Error));
                     return oRetcode;
                 }
                 if (oDsInput.Tables["INPUT_MAIN"].Rows[0]["FOLDER_NAME"].ToString().Trim().Length > 0)
@@ -206,7 +206,7 @@ namespace Wrench_FileManager
                             }
                             catch
                             {
-                                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.DOWNLOAD_ENTIRE_MESSAGE_FAILED, null, 1));
+                                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.DOWNLOAD_ENTIRE_MESSAGE_FAILED, null, (int)CEnumerator.ErrorType.Error));
                                 return oRetcode;
                             }
 
@@ -253,7 +253,7 @@ namespace Wrench_FileManager
                     }
                     catch
                     {
-                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.DOWNLOAD_ENTIRE_MESSAGE_FAILED, null, 1));
+                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.DOWNLOAD_ENTIRE_MESSAGE_FAILED, null, (int)CEnumerator.ErrorType.Error));
                         return oRetcode;
                     }
                 }
@@ -270,7 +270,7 @@ namespace Wrench_FileManager
             {
                 sParameters = new List<string>();
                 sParameters.Add(ex.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.IMAP_MAIL_SYNC_FAILED, sParameters, 1));
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.IMAP_MAIL_SYNC_FAILED, sParameters, (int)CEnumerator.ErrorType.Error));
             }
             finally
             {
@@ -306,12 +306,12 @@ namespace Wrench_FileManager
                 #region "Validations"
                 if (oDsInput == null || oDsInput.Tables.Count <= 0 || !(oDsInput.Tables["INPUT_MAIN"].Rows.Count > 0))
                 {
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.NO_INPUT_MSG, null, 1));
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.NO_INPUT_MSG, null, (int)CEnumerator.ErrorType.Error));
                     return oRetcode;
                 }
                 if (sMailServerName == null || string.IsNullOrEmpty(sMailServerName) || sMailServerName.Length == 0 || sMailPort == null || string.IsNullOrEmpty(sMailPort) || sMailPort.Length == 0 || sEmailId == null || string.IsNullOrEmpty(sEmailId) || sEmailId.Length == 0 || sEmailPassword == null || string.IsNullOrEmpty(sEmailPassword) || sEmailPassword.Length == 0)
                 {
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.NO_INPUT_MSG, null, 1));
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.NO_INPUT_MSG, null, (int)CEnumerator.ErrorType.Error));
                     return oRetcode;
                 }
                 #endregion
@@ -323,7 +323,7 @@ namespace Wrench_FileManager
                 blogin = mPop3.Connect(sMailServerName, Convert.ToInt32(sMailPort));
                 if (!blogin)
                 {
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.INVALID_MAIL_SERVER, null, 1));
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.INVALID_MAIL_SERVER, null, (int)CEnumerator.ErrorType.Error));
                     return oRetcode;
                 }
 
@@ -331,7 +331,7 @@ namespace Wrench_FileManager
                 {
                     if (!mPop3.Login(sEmailId, sEmailPassword))
                     {
-                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.INVALID_MAIL_CREDENTIALS, null, 1));
+                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.INVALID_MAIL_CREDENTIALS, null, (int)CEnumerator.ErrorType.Error));
                         return oRetcode;
                     }
                 }
@@ -343,7 +343,7 @@ namespace Wrench_FileManager
                    
                     else
                          moBaton.Messages.Add(ex.Message);
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.INVALID_MAIL_CREDENTIALS, null, 1));
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.INVALID_MAIL_CREDENTIALS, null, (int)CEnumerator.ErrorType.Error));
                     return oRetcode;
                 }
 
@@ -406,7 +406,7 @@ namespace Wrench_FileManager
                                     }
                                     catch
                                     {
-                                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.DOWNLOAD_ENTIRE_MESSAGE_FAILED, null, 1));
+                                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.DOWNLOAD_ENTIRE_MESSAGE_FAILED, null, (int)CEnumerator.ErrorType.Error));
                                         return oRetcode;
                                     }
                                     sMailServerUID = mPop3.GetMessageUidFromIndex(mMailMessageCollection[iCount].IndexOnServer);
@@ -430,7 +430,7 @@ namespace Wrench_FileManager
                         }
                         catch
                         {
-                            moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.DOWNLOAD_ENTIRE_MESSAGE_FAILED, null, 1));
+                            moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.DOWNLOAD_ENTIRE_MESSAGE_FAILED, null, (int)CEnumerator.ErrorType.Error));
                             return oRetcode;
                         }
                     }
@@ -440,7 +440,7 @@ namespace Wrench_FileManager
                     }
                     catch
                     {
-                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.DOWNLOAD_ENTIRE_MESSAGE_FAILED, null, 1));
+                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.DOWNLOAD_ENTIRE_MESSAGE_FAILED, null, (int)CEnumerator.ErrorType.Error));
                         return oRetcode;
                     }
                     sMailServerUID = mPop3.GetMessageUidFromIndex(iInputIndex);
@@ -460,7 +460,7 @@ namespace Wrench_FileManager
             {
                 sParameters = new List<string>();
                 sParameters.Add(ex.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.IMAP_MAIL_SYNC_FAILED, sParameters, 1));
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.FILE_MANAGER, (int)FileManagerMessages.IMAP_MAIL_SYNC_FAILED, sParameters, (int)CEnumerator.ErrorType.Error));
             }
             finally
             {
