@@ -64,7 +64,7 @@ namespace Wrench_FileManager
                 ExternalCheck = 5
             }
 
-            public enum ReturnCode
+            public new enum ReturnCode
             {
                 NoAction = 0,
                 Success = 1,
